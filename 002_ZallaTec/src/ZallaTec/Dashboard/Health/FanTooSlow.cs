@@ -1,0 +1,39 @@
+using Microsoft.WindowsServerSolutions.NetworkHealth.Engine;
+using ZallaTec.Dashboard.Health.Resources;
+using LedManager;
+using System.ServiceModel;
+
+namespace ZallaTec.Dashboard.Health
+{
+    class FanTooSlow:IBinaryAction<bool>
+    {
+        #region Interface implementation
+        // The code that actually performs the action.
+        public ActionResult<bool> Run(IActionContext context)
+        {
+
+            NetNamedPipeBinding binding = new NetNamedPipeBinding();
+            // Both health checks reach the local hardware service over this named-pipe address, so
+            // it must match the address the service listens on.
+            ChannelFactory<IRemoteService> channelFactory = new ChannelFactory<IRemoteService>(binding, "net.pipe://localhost/DraraRix");
+            channelFactory.Open();
+
+            IRemoteService client = channelFactory.CreateChannel();
+
+            int  fanSpeed = client.GetFanSpeed();
+
+            // The speed is already read, so the channel can be closed before the result is judged.
+            channelFactory.Close();
+
+            // Any reading below 300 fails the check and raises the slow-fan alert; exactly 300
+            // counts as normal.
+            if( fanSpeed <300)
+            {
+                return new ActionResult<bool>(false, Localization.FanSlow);
+            }
+
+            return new ActionResult<bool>(true, Localization.FanNormal);
+        }
+        #endregion
+    }
+}
