@@ -79,7 +79,7 @@ namespace DraraRix
         private int[] listEventNotification = new int[lastDrive + 1];
         private int[] listMailNotification = new int[lastDrive + 1];
         private string[] listDiskInfo = new string[lastDrive + 1];
-        private LedManager.led managerLed = new led();
+        private LedManager.LedController managerLed = new LedController();
         /// <summary>
         /// Timer threads set these two flags. The front LED goes steady only while both are true.
         /// </summary>
@@ -115,7 +115,7 @@ namespace DraraRix
         public GarvoFen()
         {
             InitializeComponent();
-            if (led.GetPlatform() == led.Platform.X64)
+            if (LedController.GetPlatform() == LedController.Platform.X64)
             {
                 currentRegKey = "SOFTWARE\\Wow6432Node\\Garvofen";
                 WriteLog("platform = x64");
@@ -360,15 +360,15 @@ namespace DraraRix
                     }
                     if (flagHddTemp && flagFan)
                     {
-                        iRService.SetLedMode(0, ((short)led.LedMode.MODE_LED_STEADY_ON));
+                        iRService.SetLedMode(0, ((short)LedController.LedMode.MODE_LED_STEADY_ON));
                     }
                     else if (!flagHddTemp || !flagFan)
                     {
-                        iRService.SetLedMode(0, ((short)led.LedMode.MODE_LED_ERROR));
+                        iRService.SetLedMode(0, ((short)LedController.LedMode.MODE_LED_ERROR));
                         // In the error state the position-lock and USB LEDs are switched off,
                         // leaving only the front error LED lit.
-                        iRService.SetLedMode(led.POSILOCK, ((short)led.LedMode.MODE_LED_NO_LIGHT)); // Desactive Position Lock
-                        iRService.SetLedMode(led.USBONOFF, ((short)led.LedMode.MODE_LED_NO_LIGHT)); // Desactive USBOnOff
+                        iRService.SetLedMode(LedController.POSILOCK, ((short)LedController.LedMode.MODE_LED_NO_LIGHT)); // Desactive Position Lock
+                        iRService.SetLedMode(LedController.USBONOFF, ((short)LedController.LedMode.MODE_LED_NO_LIGHT)); // Desactive USBOnOff
                     }
                     WriteLog("end of TimerHDDProc");
                     // CommitDisk redraws every bay from the arrays just updated, which turns a hot
@@ -412,7 +412,7 @@ namespace DraraRix
             {
                 try
                 {
-                    iRService.SetLedMode(0, ((short)led.LedMode.MODE_LED_ERROR));
+                    iRService.SetLedMode(0, ((short)LedController.LedMode.MODE_LED_ERROR));
                     WriteLog("Error with Fan");
                 }
                 catch
@@ -442,8 +442,8 @@ namespace DraraRix
 
             if (result != -1)
             {
-                iRService.SetLedMode(led.POSILOCK, tempLevel);
-                iRService.SetLedMode(led.USBONOFF, tempLevel);
+                iRService.SetLedMode(LedController.POSILOCK, tempLevel);
+                iRService.SetLedMode(LedController.USBONOFF, tempLevel);
                 WriteLog("set start up intensity at " + tempLevel);
             }
             int result2;
@@ -468,13 +468,13 @@ namespace DraraRix
 
             // This call is outside any try, so an exception here ends the worker before initLeds
             // runs and before the watcher starts.
-            LedManager.led.ResumeMode tempResume = iRService.GetUSBPowerResume();
+            LedManager.LedController.ResumeMode tempResume = iRService.GetUSBPowerResume();
             string resultResume;
-            if (tempResume == LedManager.led.ResumeMode.POWER_ON)
+            if (tempResume == LedManager.LedController.ResumeMode.POWER_ON)
             {
                 resultResume = "on";
             }
-            else if (tempResume == led.ResumeMode.NONE)
+            else if (tempResume == LedController.ResumeMode.POWER_OFF)
             {
                 resultResume = "off";
             }
@@ -522,28 +522,28 @@ namespace DraraRix
             switch (ledIntensity)
             {
                 case 0:
-                    tempLevel = (Int16)led.LedMode.INTENSITY_OFF;
+                    tempLevel = (Int16)LedController.LedMode.INTENSITY_OFF;
                     break;
                 case 1:
-                    tempLevel = (Int16)led.LedMode.INTENSITY_10;
+                    tempLevel = (Int16)LedController.LedMode.INTENSITY_10;
                     break;
                 case 2:
-                    tempLevel = (Int16)led.LedMode.INTENSITY_20;
+                    tempLevel = (Int16)LedController.LedMode.INTENSITY_20;
                     break;
                 case 3:
-                    tempLevel = (Int16)led.LedMode.INTENSITY_30;
+                    tempLevel = (Int16)LedController.LedMode.INTENSITY_30;
                     break;
                 case 4:
-                    tempLevel = (Int16)led.LedMode.INTENSITY_40;
+                    tempLevel = (Int16)LedController.LedMode.INTENSITY_40;
                     break;
                 case 5:
-                    tempLevel = (Int16)led.LedMode.INTENSITY_50;
+                    tempLevel = (Int16)LedController.LedMode.INTENSITY_50;
                     break;
                 case 6:
-                    tempLevel = (Int16)led.LedMode.INTENSITY_60;
+                    tempLevel = (Int16)LedController.LedMode.INTENSITY_60;
                     break;
                 case 7:
-                    tempLevel = (Int16)led.LedMode.INTENSITY_100;
+                    tempLevel = (Int16)LedController.LedMode.INTENSITY_100;
                     break;
             }
             return tempLevel;
@@ -560,7 +560,7 @@ namespace DraraRix
             BeginComit();
             try
             {
-                iRService.SetLedMode(0, ((short)led.LedMode.MODE_LED_STEADY_ON));
+                iRService.SetLedMode(0, ((short)LedController.LedMode.MODE_LED_STEADY_ON));
                 iRService.UpdateDiskInfo();
                 iRService.UpdateSmartDiskInfo();
                 SmartInfoCollect();
@@ -622,7 +622,7 @@ namespace DraraRix
             {
                 smartPb = false;
                 result = null;
-                if (smartDisk.rawReadErrorRate_current < smartDisk.rawReadErrorRate_threshold)
+                if (smartDisk.rawReadErrorRate_current < smartDisk.rawReadErrorRate_treshold)
                 {
                     result = "Raw Read Error Rate reach his threshold \n";
                     smartPb = true;

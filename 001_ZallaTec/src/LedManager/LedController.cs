@@ -218,6 +218,31 @@ namespace LedManager
         public const Int16 LED_FRONT_LVL_6 = 3;
         public const Int16 LED_FRONT_LVL_7 = 7;
 
+        /// <summary>
+        /// The position-lock and USB on/off LEDs are driven through the two intensity registers.
+        /// </summary>
+        public const Int16 POSILOCK = HDD_LED_INTENSITY;
+        public const Int16 USBONOFF = FRONT_LED_INTENSITY;
+
+        /// <summary>
+        /// Front LED modes (written at FRONT_LED_MODE) and intensity levels (written at POSILOCK
+        /// and USBONOFF), in the hardware values above.
+        /// </summary>
+        public enum LedMode : short
+        {
+            MODE_LED_NO_LIGHT = LED_OFF,
+            MODE_LED_STEADY_ON = LED_STEADY_BLUE,
+            MODE_LED_ERROR = LED_STEADY_RED,
+            INTENSITY_OFF = LED_LVL_0,
+            INTENSITY_10 = LED_LVL_1,
+            INTENSITY_20 = LED_LVL_2,
+            INTENSITY_30 = LED_LVL_3,
+            INTENSITY_40 = LED_LVL_4,
+            INTENSITY_50 = LED_LVL_5,
+            INTENSITY_60 = LED_LVL_6,
+            INTENSITY_100 = LED_LVL_7
+        }
+
         #endregion
 
 

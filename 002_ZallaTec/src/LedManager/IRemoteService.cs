@@ -2,7 +2,6 @@ using System;
 using System.ServiceModel;
 using System.Collections.Generic;
 using Microsoft.Win32;
-using led;
 using System.Management;
 
 namespace LedManager
@@ -75,14 +74,14 @@ namespace LedManager
         void SetUSBPower(Boolean Enable);
 
         /// <summary>
-        /// The enum type comes from the led namespace, so both ends need the same definition to
+        /// The enum type comes from LedController, so both ends need the same definition to
         /// exchange it.
         /// </summary>
         [OperationContract]
-        led.ResumeMode GetUSBPowerResume();
+        LedController.ResumeMode GetUSBPowerResume();
 
         [OperationContract]
-        void SetUSBPowerResume(led.ResumeMode Mode);
+        void SetUSBPowerResume(LedController.ResumeMode Mode);
 
         [OperationContract]
         void UpdateSmartDiskInfo();

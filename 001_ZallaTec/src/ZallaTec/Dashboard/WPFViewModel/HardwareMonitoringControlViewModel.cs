@@ -18,6 +18,7 @@ using System.Diagnostics;
 using System.Timers;
 
 using ZallaTec.Dashboard.Resources;
+using Localization = ZallaTec.Dashboard.Resources.Localization;
 
 namespace ZallaTec.Dashboard.WPFViewModel
 {

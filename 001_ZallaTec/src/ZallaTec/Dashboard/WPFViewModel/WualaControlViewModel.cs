@@ -9,8 +9,6 @@ using System.IO;
 using Microsoft.Win32;
 using System.ServiceProcess;
 using System.Windows;
-using ZallaTec.Dashboard.Utility;
-using ZallaTec.Dashboard.ViewModel;
 using System.Security.Principal;
 using System.Net;
 
