@@ -151,13 +151,13 @@ namespace DraraRix
             host = new ServiceHost(remoteService);
             // The service is both server and client of this pipe. All hardware calls go through
             // RemoteService, and the endpoint can only be reached from the local machine.
-            host.AddServiceEndpoint(typeof(IRemoteService), new NetNamedPipeBinding(), "net.pipe://localhost/DraraRix");
+            host.AddServiceEndpoint(typeof(IRemoteService), new NetNamedPipeBinding() { TransferMode = TransferMode.Streamed }, "net.pipe://localhost/DraraRix");
             host.Open();
             WriteLog("host opened");
 
-            ChannelFactory<LedManager.IRemoteService> chanFact = new ChannelFactory<LedManager.IRemoteService>(new NetNamedPipeBinding(), "net.pipe://localhost/DraraRix");
+            ChannelFactory<LedManager.IRemoteService> chanFact = new ChannelFactory<LedManager.IRemoteService>(new NetNamedPipeBinding() { TransferMode = TransferMode.Streamed }, "net.pipe://localhost/DraraRix");
             chanFact.Open();
-            iRService = chanFact.CreateChannel();
+            iRService = RemoteServiceChannel.Create(chanFact);
             WriteLog("client listening");
 
             timer = new System.Timers.Timer(timerHDD);

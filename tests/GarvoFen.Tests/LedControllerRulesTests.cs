@@ -3,9 +3,62 @@ using Xunit;
 
 namespace GarvoFen.Tests
 {
-    /// <summary>Rules of LedController that need no hardware.</summary>
+    /// <summary>Rules of LedController that the jobs rest on, against the board stand-in.</summary>
+    [Collection("Appliance")]
     public class LedControllerRulesTests
     {
+        private readonly LedController controller;
+
+        public LedControllerRulesTests()
+        {
+            Appliance.Reset();
+            controller = new LedController();
+        }
+
+        [Fact]
+        public void BaysMapToTheirLedRegistersAndUnknownBaysOrStatusesTouchNothing()
+        {
+            int[] bayRegisters = { 0, 6, 1, 5, 3, 7 };
+            for (int bay = 1; bay <= 5; bay++)
+            {
+                Assert.Equal(1, controller.updateWSSLed(bay, LedController.HDD_HOT));
+                Assert.Equal("1", Appliance.Board("led." + bayRegisters[bay]));
+            }
+            controller.updateWSSLed(1, LedController.HDD_NOT_PRESENT);
+            Assert.Equal("0", Appliance.Board("led.6"));
+            controller.updateWHSLed(4, "FAILING");
+            Assert.Equal("5", Appliance.Board("led.3"));
+            controller.updateWHSLed(4, "UNKNOWN");
+            Assert.Equal("7", Appliance.Board("led.3"));
+
+            Appliance.Reset();
+            Assert.Equal(-1, controller.updateWSSLed(6, LedController.HDD_HEALTHY));
+            Assert.Equal(-1, controller.updateWSSLed(0, LedController.HDD_HEALTHY));
+            Assert.Equal(-1, controller.updateWSSLed(1, LedController.HDD_TO_HOT));
+            Assert.Equal(-1, controller.updateWHSLed(1, "healthy"));
+            Assert.Equal(-1, controller.updateWHSLed(1, null));
+            Assert.Equal(-1, controller.updateWHSLed(6, "HEALTHY"));
+            Assert.Null(Appliance.Board("gpio_bus.0"));
+        }
+
+        [Fact]
+        public void SetManualSpeedSendsTheCountSplitIntoMsbAndLsb()
+        {
+            Assert.Equal(1000, controller.SetManualSpeed(1500));
+            Assert.Equal("3 232", Appliance.Board("fan_manual.1"));
+        }
+
+        [Fact]
+        public void SetLedIntensityWritesTheReversedLevelToTheFrontAndFallsBackOutOfRange()
+        {
+            controller.SetLedIntensity(0, 3);
+            Assert.Equal("6", Appliance.Board("led.0"));
+            controller.SetLedIntensity(0, 1);
+            Assert.Equal("4", Appliance.Board("led.0"));
+            controller.SetLedIntensity(0, 9);
+            Assert.Equal("1", Appliance.Board("led.0"));
+        }
+
         [Fact]
         public void SetBitInByteSetsAndClearsOneBitAndIgnoresBitsPastSeven()
         {

@@ -544,11 +544,11 @@ namespace ZallaTec.Dashboard.WPFViewModel
             }
 
             // Create a proxy to communicate with the GarvoFen service.
-            ChannelFactory<LedManager.IRemoteService> factory = new ChannelFactory<LedManager.IRemoteService>(new NetNamedPipeBinding(), @"net.pipe://localhost/DraraRix");
+            ChannelFactory<LedManager.IRemoteService> factory = new ChannelFactory<LedManager.IRemoteService>(new NetNamedPipeBinding() { TransferMode = TransferMode.Streamed }, @"net.pipe://localhost/DraraRix");
             // The address must match the endpoint the service hosts; calls travel over a local
             // named pipe.
             factory.Open();
-            service = factory.CreateChannel();
+            service = RemoteServiceChannel.Create(factory);
 
             // Get the registry key for part status color
             RegistryKey registryKey = Registry.LocalMachine.OpenSubKey(REGKEY, true);

@@ -14,10 +14,11 @@ namespace ZallaTec.Dashboard.Health
         public ActionResult<bool> Run(IActionContext context)
         {
             NetNamedPipeBinding binding = new NetNamedPipeBinding();
+            binding.TransferMode = TransferMode.Streamed;
             ChannelFactory<IRemoteService> channelFactory = new ChannelFactory<IRemoteService>(binding, "net.pipe://localhost/DraraRix");
             channelFactory.Open();
 
-            IRemoteService client = channelFactory.CreateChannel();
+            IRemoteService client = RemoteServiceChannel.Create(channelFactory);
 
             List<DiskInfo> diskInfo = new List<DiskInfo>();
 

@@ -13,12 +13,13 @@ namespace ZallaTec.Dashboard.Health
         {
 
             NetNamedPipeBinding binding = new NetNamedPipeBinding();
+            binding.TransferMode = TransferMode.Streamed;
             // Both health checks reach the local hardware service over this named-pipe address, so
             // it must match the address the service listens on.
             ChannelFactory<IRemoteService> channelFactory = new ChannelFactory<IRemoteService>(binding, "net.pipe://localhost/DraraRix");
             channelFactory.Open();
 
-            IRemoteService client = channelFactory.CreateChannel();
+            IRemoteService client = RemoteServiceChannel.Create(channelFactory);
 
             int  fanSpeed = client.GetFanSpeed();
 

@@ -1,0 +1,55 @@
+using System;
+using System.IO;
+using System.Reflection;
+using System.Runtime.Remoting.Messaging;
+using System.Runtime.Remoting.Proxies;
+using System.ServiceModel;
+using System.Threading;
+
+namespace LedManager
+{
+    /// <summary>
+    /// The client channel to IRemoteService that every client of the pipe uses. Each call opens a
+    /// new pipe connection; one that arrives while the service is still closing the previous one is
+    /// reset before the request is read (Mono's named pipes), so such a call is made again.
+    /// </summary>
+    public class RemoteServiceChannel : RealProxy
+    {
+        #region Atribut
+        private const int connectionAttempts = 20;
+        private const int attemptDelay = 50;
+        private IRemoteService channel;
+        #endregion
+
+        private RemoteServiceChannel(IRemoteService channel) : base(typeof(IRemoteService))
+        {
+            this.channel = channel;
+        }
+
+        public static IRemoteService Create(ChannelFactory<IRemoteService> factory)
+        {
+            return (IRemoteService)new RemoteServiceChannel(factory.CreateChannel()).GetTransparentProxy();
+        }
+
+        public override IMessage Invoke(IMessage msg)
+        {
+            IMethodCallMessage call = (IMethodCallMessage)msg;
+            for (int attempt = 1; ; attempt++)
+            {
+                try
+                {
+                    object result = call.MethodBase.Invoke(channel, call.Args);
+                    return new ReturnMessage(result, null, 0, call.LogicalCallContext, call);
+                }
+                catch (TargetInvocationException e)
+                {
+                    if (!(e.InnerException is IOException) || attempt == connectionAttempts)
+                    {
+                        return new ReturnMessage(e.InnerException, call);
+                    }
+                }
+                Thread.Sleep(attemptDelay);
+            }
+        }
+    }
+}
