@@ -9,8 +9,9 @@ using Xunit;
 namespace GarvoFen.Tests
 {
     /// <summary>
-    /// A stand-in appliance in a scratch folder: the board state file that libMyGuard.so keeps,
-    /// and Mono's machine registry. Set once for the test process, before any registry use.
+    /// A stand-in appliance in a scratch folder: the board state file that libMyGuard.so keeps, the
+    /// disk inventory that the WMI stand-in and testsmart.exe answer from, the shutdown requests,
+    /// the event log and Mono's machine registry. Set once for the test process, before any use.
     /// </summary>
     public static class Appliance
     {
@@ -18,20 +19,76 @@ namespace GarvoFen.Tests
         public const string SettingsKey = @"SOFTWARE\Wow6432Node\Garvofen";
         public static readonly string Folder = Path.Combine(Path.GetTempPath(), "garvofen-tests-" + Guid.NewGuid().ToString("N"));
         public static readonly string BoardFile = Path.Combine(Folder, "board.state");
+        public static readonly string DisksFile = Path.Combine(Folder, "disks.txt");
+        public static readonly string ShutdownFile = Path.Combine(Folder, "shutdown.log");
+        public static readonly string EventsFolder = Path.Combine(Folder, "events");
 
         static Appliance()
         {
             Directory.CreateDirectory(Folder);
             Environment.SetEnvironmentVariable("MYGUARD_STATE", BoardFile);
+            Environment.SetEnvironmentVariable("GARVOFEN_DISKS", DisksFile);
+            Environment.SetEnvironmentVariable("GARVOFEN_SHUTDOWN", ShutdownFile);
             Environment.SetEnvironmentVariable("MONO_REGISTRY_PATH", Path.Combine(Folder, "registry"));
+            Environment.SetEnvironmentVariable("MONO_EVENTLOG_TYPE", "local:" + EventsFolder);
+            Environment.SetEnvironmentVariable("PATH", AppDomain.CurrentDomain.BaseDirectory + Path.PathSeparator + Environment.GetEnvironmentVariable("PATH"));
         }
 
-        /// <summary>A fresh board holding these "key value" lines, and no settings in the registry.</summary>
+        /// <summary>
+        /// A fresh board holding these "key value" lines, no settings in the registry, no events and
+        /// no shutdown request. The disks are left as they are.
+        /// </summary>
         public static void Reset(params string[] board)
         {
             File.WriteAllLines(BoardFile, board);
+            File.Delete(ShutdownFile);
+            if (Directory.Exists(EventsFolder))
+            {
+                Directory.Delete(EventsFolder, true);
+            }
             Registry.LocalMachine.DeleteSubKeyTree(SettingsKey, false);
             Registry.LocalMachine.DeleteSubKeyTree(@"Software\Garvofen", false);
+        }
+
+        /// <summary>An IDE disk in a bay (1 to 5), with its temperature and SMART id:threshold:current:worst list.</summary>
+        public static string Disk(int bay, int temperature, string smart)
+        {
+            return "IDE|IDE\\DISK" + bay + "|\\\\.\\PHYSICALDRIVE" + bay + "|Disk " + bay + "|500107862016|SERIAL" + bay + "|" + (bay - 1) + "|" + temperature + "|" + smart;
+        }
+
+        public const string SmartOk = "1:51:200:200 5:140:200:200 7:51:200:200";
+
+        /// <summary>The disks the service starts with, in bays 1, 2 and 4; a test that changes the set restores it.</summary>
+        public static readonly string[] BaselineDisks = { Disk(1, 40, SmartOk), Disk(2, 41, SmartOk), Disk(4, 42, SmartOk) };
+
+        public static void SetDisks(params string[] disks)
+        {
+            File.WriteAllLines(DisksFile, disks);
+        }
+
+        /// <summary>The messages of the events written so far.</summary>
+        public static List<string> Events()
+        {
+            if (!Directory.Exists(EventsFolder))
+            {
+                return new List<string>();
+            }
+            return Directory.GetFiles(EventsFolder, "*.log", SearchOption.AllDirectories).Select(File.ReadAllText).ToList();
+        }
+
+        /// <summary>Waits up to the given seconds for a condition that another thread brings about.</summary>
+        public static bool Within(int seconds, Func<bool> condition)
+        {
+            DateTime end = DateTime.Now.AddSeconds(seconds);
+            while (!condition())
+            {
+                if (DateTime.Now > end)
+                {
+                    return false;
+                }
+                System.Threading.Thread.Sleep(200);
+            }
+            return true;
         }
 
         public static void SetBoard(string key, object value)
@@ -55,12 +112,51 @@ namespace GarvoFen.Tests
             }
         }
 
-        public static ChannelFactory<LedManager.IRemoteService> ClientFactory()
+        /// <summary>
+        /// The service, started once for the test process the way mono-service starts it, on the
+        /// baseline disks: Mono's named pipes cannot be hosted again in the same process. What the
+        /// start left on the board, in the registry and in the event log is kept for its test.
+        /// </summary>
+        public static DraraRix.GarvoFen Service
         {
-            ChannelFactory<LedManager.IRemoteService> factory = new ChannelFactory<LedManager.IRemoteService>(
-                new NetNamedPipeBinding() { TransferMode = TransferMode.Streamed }, PipeAddress);
-            factory.Open();
-            return factory;
+            get
+            {
+                lock (Folder)
+                {
+                    if (service == null)
+                    {
+                        Reset("fan_rpm.1 1400", "fan_mode.1 1", "cmos.214 0");
+                        SetDisks(BaselineDisks);
+                        service = new DraraRix.GarvoFen();
+                        service.onStart();
+                        service.thWorker.Join();
+                        StartBoard = File.ReadAllLines(BoardFile);
+                        StartSettings = new object[] { Setting(LedManager.LedController.LED_INTENSITY_KEY), Setting(LedManager.LedController.FAN_SPEED_MODE_KEY), Setting(LedManager.LedController.AFTER_POWER_FAIL_KEY) };
+                        StartEvents = Events();
+                        ChannelFactory<LedManager.IRemoteService> factory = new ChannelFactory<LedManager.IRemoteService>(
+                            new NetNamedPipeBinding() { TransferMode = TransferMode.Streamed }, PipeAddress);
+                        factory.Open();
+                        client = LedManager.RemoteServiceChannel.Create(factory);
+                    }
+                    return service;
+                }
+            }
+        }
+
+        private static DraraRix.GarvoFen service;
+        private static LedManager.IRemoteService client;
+        public static string[] StartBoard;
+        public static object[] StartSettings;
+        public static List<string> StartEvents;
+
+        /// <summary>A client of the service's pipe, as the dashboard and the health checks make it.</summary>
+        public static LedManager.IRemoteService Client
+        {
+            get
+            {
+                DraraRix.GarvoFen running = Service;
+                return client;
+            }
         }
     }
 

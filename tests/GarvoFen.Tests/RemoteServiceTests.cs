@@ -1,43 +1,17 @@
 using System;
-using System.ServiceModel;
 using LedManager;
 using Xunit;
 
 namespace GarvoFen.Tests
 {
-    /// <summary>The pipe endpoint as the service hosts it, with a client of its own.</summary>
-    public class PipeHost : IDisposable
-    {
-        public readonly ServiceHost Host;
-        public readonly ChannelFactory<IRemoteService> Factory;
-        public readonly IRemoteService Client;
-
-        public PipeHost()
-        {
-            Appliance.Reset();
-            Host = new ServiceHost(new RemoteService());
-            Host.AddServiceEndpoint(typeof(IRemoteService), new NetNamedPipeBinding() { TransferMode = TransferMode.Streamed }, Appliance.PipeAddress);
-            Host.Open();
-            Factory = Appliance.ClientFactory();
-            Client = RemoteServiceChannel.Create(Factory);
-        }
-
-        public void Dispose()
-        {
-            Factory.Close();
-            Host.Close();
-        }
-    }
-
     /// <summary>Remote calls over the pipe, through RemoteService and LedController into the board.</summary>
     [Collection("Appliance")]
-    public class RemoteServiceTests : IClassFixture<PipeHost>
+    public class RemoteServiceTests
     {
-        private readonly IRemoteService client;
+        private readonly IRemoteService client = Appliance.Client;
 
-        public RemoteServiceTests(PipeHost pipe)
+        public RemoteServiceTests()
         {
-            client = pipe.Client;
             Appliance.Reset();
         }
 

@@ -10,14 +10,16 @@ namespace LedManager
 {
     /// <summary>
     /// The client channel to IRemoteService that every client of the pipe uses. Each call opens a
-    /// new pipe connection; one that arrives while the service is still closing the previous one is
-    /// reset before the request is read (Mono's named pipes), so such a call is made again.
+    /// new pipe connection, and the service takes one connection at a time (Mono's named pipes): a
+    /// process makes one call at a time, and a call whose connection arrives while the service is
+    /// still closing the previous one is reset before the request is read, so it is made again.
     /// </summary>
     public class RemoteServiceChannel : RealProxy
     {
         #region Atribut
         private const int connectionAttempts = 20;
         private const int attemptDelay = 50;
+        private static readonly object oneCallAtATime = new object();
         private IRemoteService channel;
         #endregion
 
@@ -38,8 +40,11 @@ namespace LedManager
             {
                 try
                 {
-                    object result = call.MethodBase.Invoke(channel, call.Args);
-                    return new ReturnMessage(result, null, 0, call.LogicalCallContext, call);
+                    lock (oneCallAtATime)
+                    {
+                        object result = call.MethodBase.Invoke(channel, call.Args);
+                        return new ReturnMessage(result, null, 0, call.LogicalCallContext, call);
+                    }
                 }
                 catch (TargetInvocationException e)
                 {
