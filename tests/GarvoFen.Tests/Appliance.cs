@@ -56,6 +56,9 @@ namespace GarvoFen.Tests
             return "IDE|IDE\\DISK" + bay + "|\\\\.\\PHYSICALDRIVE" + bay + "|Disk " + bay + "|500107862016|SERIAL" + bay + "|" + (bay - 1) + "|" + temperature + "|" + smart;
         }
 
+        /// <summary>The board the service runs on: a fan at 1400 rpm in duty-cycle mode, and a clear BIOS byte.</summary>
+        public static readonly string[] BaselineBoard = { "fan_rpm.1 1400", "fan_mode.1 1", "cmos.214 0" };
+
         public const string SmartOk = "1:51:200:200 5:140:200:200 7:51:200:200";
 
         /// <summary>The disks the service starts with, in bays 1, 2 and 4; a test that changes the set restores it.</summary>
@@ -111,58 +114,50 @@ namespace GarvoFen.Tests
                 return key == null ? null : key.GetValue(name);
             }
         }
+    }
 
-        /// <summary>
-        /// The service, started once for the test process the way mono-service starts it, on the
-        /// baseline disks: Mono's named pipes cannot be hosted again in the same process. What the
-        /// start left on the board, in the registry and in the event log is kept for its test.
-        /// </summary>
-        public static DraraRix.GarvoFen Service
+    /// <summary>
+    /// The service, started once for the collection the way mono-service starts it, on the baseline
+    /// board and disks: Mono's named pipes cannot be hosted again in the same process. What the
+    /// start left on the board, in the registry and in the event log is kept for its test.
+    /// </summary>
+    public class RunningService
+    {
+        public readonly DraraRix.GarvoFen Service;
+        public readonly LedManager.IRemoteService Client;
+        public readonly string[] StartBoard;
+        public readonly object[] StartSettings;
+        public readonly List<string> StartEvents;
+
+        public RunningService()
         {
-            get
-            {
-                lock (Folder)
-                {
-                    if (service == null)
-                    {
-                        Reset("fan_rpm.1 1400", "fan_mode.1 1", "cmos.214 0");
-                        SetDisks(BaselineDisks);
-                        service = new DraraRix.GarvoFen();
-                        service.onStart();
-                        service.thWorker.Join();
-                        StartBoard = File.ReadAllLines(BoardFile);
-                        StartSettings = new object[] { Setting(LedManager.LedController.LED_INTENSITY_KEY), Setting(LedManager.LedController.FAN_SPEED_MODE_KEY), Setting(LedManager.LedController.AFTER_POWER_FAIL_KEY) };
-                        StartEvents = Events();
-                        ChannelFactory<LedManager.IRemoteService> factory = new ChannelFactory<LedManager.IRemoteService>(
-                            new NetNamedPipeBinding() { TransferMode = TransferMode.Streamed }, PipeAddress);
-                        factory.Open();
-                        client = LedManager.RemoteServiceChannel.Create(factory);
-                    }
-                    return service;
-                }
-            }
+            Appliance.Reset(Appliance.BaselineBoard);
+            Appliance.SetDisks(Appliance.BaselineDisks);
+            Service = new DraraRix.GarvoFen();
+            Service.onStart();
+            Service.thWorker.Join();
+            StartBoard = File.ReadAllLines(Appliance.BoardFile);
+            StartSettings = new object[] { Appliance.Setting(LedManager.LedController.LED_INTENSITY_KEY), Appliance.Setting(LedManager.LedController.FAN_SPEED_MODE_KEY), Appliance.Setting(LedManager.LedController.AFTER_POWER_FAIL_KEY) };
+            StartEvents = Appliance.Events();
+
+            // A client of the pipe, as the dashboard and the health checks make it.
+            ChannelFactory<LedManager.IRemoteService> factory = new ChannelFactory<LedManager.IRemoteService>(
+                new NetNamedPipeBinding() { TransferMode = TransferMode.Streamed }, Appliance.PipeAddress);
+            factory.Open();
+            Client = LedManager.RemoteServiceChannel.Create(factory);
         }
 
-        private static DraraRix.GarvoFen service;
-        private static LedManager.IRemoteService client;
-        public static string[] StartBoard;
-        public static object[] StartSettings;
-        public static List<string> StartEvents;
-
-        /// <summary>A client of the service's pipe, as the dashboard and the health checks make it.</summary>
-        public static LedManager.IRemoteService Client
+        /// <summary>Calls one of the service's timer or watcher handlers, as its timer or watcher would.</summary>
+        public void Call(string handler, params object[] arguments)
         {
-            get
-            {
-                DraraRix.GarvoFen running = Service;
-                return client;
-            }
+            typeof(DraraRix.GarvoFen).GetMethod(handler, System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance)
+                .Invoke(Service, arguments.Length == 0 ? null : arguments);
         }
     }
 
     /// <summary>Every test that shares the board, the registry or the pipe runs in this one collection.</summary>
     [CollectionDefinition("Appliance")]
-    public class ApplianceCollection
+    public class ApplianceCollection : ICollectionFixture<RunningService>
     {
     }
 }

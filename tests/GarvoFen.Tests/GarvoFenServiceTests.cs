@@ -1,30 +1,24 @@
 using System;
-using System.Diagnostics;
 using System.IO;
 using System.Linq;
-using System.Reflection;
 using LedManager;
 using Xunit;
 
 namespace GarvoFen.Tests
 {
     /// <summary>
-    /// The service's jobs on the stand-in appliance, against the service that Appliance started.
+    /// The service's jobs on the stand-in appliance, against the running service.
     /// The timer and watcher handlers are called directly instead of waiting for their periods.
     /// </summary>
     [Collection("Appliance")]
     public class GarvoFenServiceTests
     {
-        private readonly DraraRix.GarvoFen service = Appliance.Service;
+        private readonly RunningService running;
 
-        public GarvoFenServiceTests()
+        public GarvoFenServiceTests(RunningService running)
         {
-            Appliance.Reset("fan_rpm.1 1400", "fan_mode.1 1", "cmos.214 0");
-        }
-
-        private void Call(string handler, params object[] arguments)
-        {
-            typeof(DraraRix.GarvoFen).GetMethod(handler, BindingFlags.NonPublic | BindingFlags.Instance).Invoke(service, arguments.Length == 0 ? null : arguments);
+            this.running = running;
+            Appliance.Reset(Appliance.BaselineBoard);
         }
 
         private static string BayLed(int bay)
@@ -38,8 +32,8 @@ namespace GarvoFen.Tests
         [Fact]
         public void StartFillsSettingsLightsTheLedsAndDrawsEachBay()
         {
-            Assert.Equal(new object[] { 7, "optimal", "last" }, Appliance.StartSettings);
-            string[] board = Appliance.StartBoard;
+            Assert.Equal(new object[] { 7, "optimal", "last" }, running.StartSettings);
+            string[] board = running.StartBoard;
             Assert.Contains("led." + LedController.POSILOCK + " 7", board);
             Assert.Contains("led." + LedController.USBONOFF + " 7", board);
             Assert.Contains("led.0 " + SteadyBlue, board);
@@ -48,15 +42,15 @@ namespace GarvoFen.Tests
             Assert.Contains("led." + LedController.HDD_MODE_4 + " " + SteadyBlue, board);
             Assert.Contains("led." + LedController.HDD_MODE_3 + " 0", board);
             Assert.Contains("led." + LedController.HDD_MODE_5 + " 0", board);
-            Assert.NotNull(service.watcher);
-            Assert.Contains(Appliance.StartEvents, e => e.Contains("garvofen hwm starts"));
+            Assert.NotNull(running.Service.watcher);
+            Assert.Contains(running.StartEvents, e => e.Contains("garvofen hwm starts"));
         }
 
         [Fact]
         public void AHotDiskLightsItsBayAndTheFrontErrorAndAnOverheatedOneAsksForShutdown()
         {
             Appliance.SetDisks(Appliance.Disk(1, 40, Appliance.SmartOk), Appliance.Disk(2, 62, Appliance.SmartOk), Appliance.Disk(4, 42, Appliance.SmartOk));
-            Call("TimerHDDProc");
+            running.Call("TimerHDDProc");
             Assert.Equal(LedController.LED_BLINK_RED.ToString(), BayLed(2));
             Assert.Equal(SteadyBlue, BayLed(1));
             Assert.Equal(LedController.LED_STEADY_RED.ToString(), Appliance.Board("led.0"));
@@ -65,13 +59,13 @@ namespace GarvoFen.Tests
             Assert.False(File.Exists(Appliance.ShutdownFile));
 
             Appliance.SetDisks(Appliance.Disk(1, 40, Appliance.SmartOk), Appliance.Disk(2, 70, Appliance.SmartOk), Appliance.Disk(4, 42, Appliance.SmartOk));
-            Call("TimerHDDProc");
+            running.Call("TimerHDDProc");
             Assert.True(Appliance.Within(10, () => File.Exists(Appliance.ShutdownFile)));
             Assert.Contains("/s /t 30", File.ReadAllText(Appliance.ShutdownFile));
             Assert.Contains(Appliance.Events(), e => e.Contains("Warning the disk number 2 Exceed the limits of functioning"));
 
             Appliance.SetDisks(Appliance.BaselineDisks);
-            Call("TimerHDDProc");
+            running.Call("TimerHDDProc");
             Assert.Equal(SteadyBlue, Appliance.Board("led.0"));
             Assert.Equal(SteadyBlue, BayLed(2));
         }
@@ -79,24 +73,24 @@ namespace GarvoFen.Tests
         [Fact]
         public void ASlowFanGivesAnErrorEventAndTheFrontErrorLed()
         {
-            Call("ProcFanTimer");
+            running.Call("ProcFanTimer");
             Assert.DoesNotContain(Appliance.Events(), e => e.Contains("Fan is in Fault state"));
 
             Appliance.SetBoard("fan_rpm.1", 250);
-            Call("ProcFanTimer");
+            running.Call("ProcFanTimer");
             Assert.Contains(Appliance.Events(), e => e.Contains("Warning the Fan is in Fault state"));
             Assert.Equal(LedController.LED_STEADY_RED.ToString(), Appliance.Board("led.0"));
 
             Appliance.SetBoard("fan_rpm.1", 1400);
-            Call("ProcFanTimer");
-            Call("TimerHDDProc");
+            running.Call("ProcFanTimer");
+            running.Call("TimerHDDProc");
             Assert.Equal(SteadyBlue, Appliance.Board("led.0"));
         }
 
         [Fact]
         public void ARemovedDiskTurnsItsBayOffThroughTheWatcher()
         {
-            Call("watcher_EventArrived", null, null);
+            running.Call("watcher_EventArrived", null, null);
             Assert.Equal(SteadyBlue, BayLed(4));
 
             Appliance.SetDisks(Appliance.BaselineDisks.Take(2).ToArray());
@@ -111,21 +105,21 @@ namespace GarvoFen.Tests
         public void ABadSmartAttributeLightsItsBayAndIsReportedOnce()
         {
             Appliance.SetDisks(Appliance.Disk(1, 40, Appliance.SmartOk), Appliance.Disk(2, 41, "1:51:200:200 5:140:100:100 7:51:200:200"), Appliance.Disk(4, 42, Appliance.SmartOk));
-            Call("watcher_EventArrived", null, null);
+            running.Call("watcher_EventArrived", null, null);
             Assert.True(Appliance.Within(10, () =>
             {
-                Call("watcher_EventArrived", null, null);
+                running.Call("watcher_EventArrived", null, null);
                 return BayLed(2) == LedController.LED_BLINK_BLUERED_LONG.ToString();
             }));
             Assert.Equal(SteadyBlue, BayLed(1));
-            Call("watcher_EventArrived", null, null);
+            running.Call("watcher_EventArrived", null, null);
             Assert.Single(Appliance.Events(), e => e.Contains("Disk at position SATA 2 issued a BAD SMART"));
             Assert.DoesNotContain(Appliance.Events(), e => e.Contains("SATA 1 issued"));
 
             Appliance.SetDisks(Appliance.BaselineDisks);
             Assert.True(Appliance.Within(10, () =>
             {
-                Call("watcher_EventArrived", null, null);
+                running.Call("watcher_EventArrived", null, null);
                 return BayLed(2) == SteadyBlue;
             }));
         }

@@ -12,11 +12,12 @@ namespace GarvoFen.Tests
     [Collection("Appliance")]
     public class HealthCheckTests
     {
-        private readonly DraraRix.GarvoFen service = Appliance.Service;
+        private readonly RunningService running;
 
-        public HealthCheckTests()
+        public HealthCheckTests(RunningService running)
         {
-            Appliance.Reset("fan_rpm.1 1400", "fan_mode.1 1", "cmos.214 0");
+            this.running = running;
+            Appliance.Reset(Appliance.BaselineBoard);
         }
 
         private static ActionResult<bool> Run(string definition)
@@ -25,23 +26,17 @@ namespace GarvoFen.Tests
             return ((IBinaryAction<bool>)Activator.CreateInstance(type, true)).Run(null);
         }
 
-        /// <summary>The service's periodic disk refresh.</summary>
-        private void RefreshDisks()
-        {
-            typeof(DraraRix.GarvoFen).GetMethod("TimerHDDProc", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(service, null);
-        }
-
         [Fact]
         public void DiskTooHotFailsNamingTheHotBayAndPassesWhenAllAreCool()
         {
             Appliance.SetDisks(Appliance.Disk(1, 40, Appliance.SmartOk), Appliance.Disk(2, 62, Appliance.SmartOk), Appliance.Disk(4, 42, Appliance.SmartOk));
-            RefreshDisks();
+            running.Call("TimerHDDProc");
             ActionResult<bool> hot = Run("DiskTooHotDefinition");
             Assert.False(hot.Result);
             Assert.Equal("These disks are too hot: \"2\" ", hot.Message);
 
             Appliance.SetDisks(Appliance.BaselineDisks);
-            RefreshDisks();
+            running.Call("TimerHDDProc");
             ActionResult<bool> cool = Run("DiskTooHotDefinition");
             Assert.True(cool.Result);
             Assert.Equal("The disk temperatures are normal.", cool.Message);

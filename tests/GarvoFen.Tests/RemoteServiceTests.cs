@@ -8,10 +8,11 @@ namespace GarvoFen.Tests
     [Collection("Appliance")]
     public class RemoteServiceTests
     {
-        private readonly IRemoteService client = Appliance.Client;
+        private readonly IRemoteService client;
 
-        public RemoteServiceTests()
+        public RemoteServiceTests(RunningService running)
         {
+            client = running.Client;
             Appliance.Reset();
         }
 
