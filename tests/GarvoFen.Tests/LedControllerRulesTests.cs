@@ -49,6 +49,19 @@ namespace GarvoFen.Tests
         }
 
         [Fact]
+        public void FanSectionsThresholdsAndMaxSpeedGoToAndComeFromTheChassisGroup()
+        {
+            Assert.Equal(1, controller.SetManualSpeedSection(1000, 1500, 2000, 2500, 3000));
+            Assert.Equal("1000 1500 2000 2500 3000", Appliance.Board("sections.1"));
+            Assert.Equal(1, controller.SetTresholdSection(40, 50, 60, 70));
+            Assert.Equal("40 50 60 70", Appliance.Board("thresholds.1"));
+
+            Assert.Equal(-1, controller.GetFanMaxSpeed());
+            Appliance.SetBoard("fan_max.1", 3200);
+            Assert.Equal(3200, controller.GetFanMaxSpeed());
+        }
+
+        [Fact]
         public void SetLedIntensityWritesTheReversedLevelToTheFrontAndFallsBackOutOfRange()
         {
             controller.SetLedIntensity(0, 3);
