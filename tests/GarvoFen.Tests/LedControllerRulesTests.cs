@@ -1,3 +1,4 @@
+using System.Linq;
 using LedManager;
 using Xunit;
 
@@ -70,6 +71,33 @@ namespace GarvoFen.Tests
             Assert.Equal("4", Appliance.Board("led.0"));
             controller.SetLedIntensity(0, 9);
             Assert.Equal("1", Appliance.Board("led.0"));
+        }
+
+        [Fact]
+        public void DiskInfoListsIdeDisksByBayWithWholeGigabytesAndTheirTemperature()
+        {
+            controller.DiskInfo();
+            Assert.Equal(new int[] { 1, 2, 4 }, controller.list.Select(d => d.DiskPosition).ToArray());
+            DiskInfo first = controller.list[0];
+            Assert.Equal(465, first.Size);
+            Assert.Equal("40", first.SmartDetails);
+            Assert.Equal(40, first.SmartTemp);
+            Assert.Equal("SERIAL1", first.Serial);
+        }
+
+        [Fact]
+        public void SmartThresholdsAndValuesAreParsedPerBay()
+        {
+            controller.GetSmartDiskInfo();
+            Assert.Equal(new int[] { 1, 2, 4 }, controller.smartList.Select(d => d.DiskPosition).ToArray());
+            DiskSmartInfo first = controller.smartList[0];
+            Assert.Equal(51, first.rawReadErrorRate_treshold);
+            Assert.Equal(200, first.rawReadErrorRate_current);
+            Assert.Equal(140, first.reallocErrorCount_threshold);
+            Assert.Equal(200, first.reallocErroCount_worst);
+            Assert.Equal(51, first.seekErrorRate_threshold);
+            Assert.Equal(200, first.seekErrorRate_current);
+            Assert.Equal(0, first.spinRetryCount_threshold);
         }
 
         [Fact]
