@@ -94,7 +94,6 @@ namespace System.Management
 
     public enum ManagementStatus
     {
-        NoError = 0,
         Failed = unchecked((int)0x80041001),
         NotFound = unchecked((int)0x80041002),
         InvalidClass = unchecked((int)0x80041010)
