@@ -61,7 +61,7 @@ namespace GarvoFen.Tests
             Appliance.SetDisks(Appliance.Disk(1, 40, Appliance.SmartOk), Appliance.Disk(2, 70, Appliance.SmartOk), Appliance.Disk(4, 42, Appliance.SmartOk));
             running.Call("TimerHDDProc");
             Assert.True(Appliance.Within(10, () => File.Exists(Appliance.ShutdownFile)));
-            Assert.Contains("/s /t 30", File.ReadAllText(Appliance.ShutdownFile));
+            Assert.Contains("/s /t 30 /d p:5:19 /c \"" + LedController.warningMsg + "\" /f", File.ReadAllText(Appliance.ShutdownFile));
             Assert.Contains(Appliance.Events(), e => e.Contains("Warning the disk number 2 Exceed the limits of functioning"));
 
             Appliance.SetDisks(Appliance.BaselineDisks);

@@ -327,7 +327,7 @@ namespace LedManager
         {
             Process p = new Process();
             p.StartInfo.FileName = "shutdown.exe";
-            p.StartInfo.Arguments = "/s /t 30 /d p:5:19 /c " + warningMsg + " /f";
+            p.StartInfo.Arguments = "/s /t 30 /d p:5:19 /c \"" + warningMsg + "\" /f";
             WriteLog("Shutting Down the server");
             p.Start();
             p.Close();
