@@ -170,6 +170,7 @@ namespace ZallaTec.Dashboard.WPFViewModel
                              rk = Registry.LocalMachine.CreateSubKey(ZallaTec.Dashboard.Resources.String.LACIEREGKEY);
                          }
                          rk.SetValue("WualaFlag", value);
+                         rk.Close();
                      }
                  }
                  else
@@ -183,6 +184,7 @@ namespace ZallaTec.Dashboard.WPFViewModel
                          rk = Registry.LocalMachine.CreateSubKey(ZallaTec.Dashboard.Resources.String.LACIEREGKEY);
                      }
                      rk.SetValue("WualaFlag", value);
+                     rk.Close();
                  }
                  OnPropertyChanged("DisableWuala");
                }
@@ -254,6 +256,7 @@ namespace ZallaTec.Dashboard.WPFViewModel
                 rk = Registry.LocalMachine.CreateSubKey(ZallaTec.Dashboard.Resources.String.LACIEREGKEY);
                 rk.SetValue("WualaFlag", false);
             }
+            rk.Close();
 
             RegistryKey java = Registry.LocalMachine;
             RegistryKey java1 = java.OpenSubKey(@"SOFTWARE\Wow6432Node\JavaSoft\Java Runtime Environment");
@@ -380,6 +383,7 @@ namespace ZallaTec.Dashboard.WPFViewModel
                 rk = Registry.LocalMachine.CreateSubKey(ZallaTec.Dashboard.Resources.String.LACIEREGKEY);
             }
             rk.SetValue("WualaFlag", false);
+            rk.Close();
 
             Process[] processes = Process.GetProcessesByName("Wuala");
             foreach (Process p in processes)
@@ -465,6 +469,12 @@ namespace ZallaTec.Dashboard.WPFViewModel
             EnableWInterface = true;
             EnableCheckBox = true;
             LoginMessage = "";
+            // DoWork ended on an exception, such as a service that did not stop or start in time.
+            if (e.Error != null)
+            {
+                EventLog.WriteEntry(_source, e.Error.Message + " " + e.Error.StackTrace, EventLogEntryType.Error);
+                ErrorMessage = ZallaTec.Dashboard.Resources.Localization.CouldNotLaunchWualaUnknown;
+            }
         }
 
         /// <summary>
@@ -606,7 +616,7 @@ namespace ZallaTec.Dashboard.WPFViewModel
                 addAccountName.StartInfo.FileName = _wualaLaunchPath;
                 // The login name and password are each wrapped in quotes so values with spaces
                 // stay single arguments.
-                string argument = "-instancecode " + _instancecode + " login \"" + Login + "\" \"" + PassWuala + "\"\"\" enableAutoLogin";
+                string argument = "-instancecode " + _instancecode + " login \"" + Login + "\" \"" + PassWuala + "\" enableAutoLogin";
                 addAccountName.StartInfo.Arguments = argument;
                 addAccountName.StartInfo.RedirectStandardOutput = true;
                 addAccountName.StartInfo.UseShellExecute = false;
@@ -635,9 +645,12 @@ namespace ZallaTec.Dashboard.WPFViewModel
 
                 // This check runs only after setRestartOnUpdate and getCurrentUser have already
                 // run for this attempt. A reported failure ends the retries at once instead of
-                // trying again.
+                // trying again, and is not taken for a login of the user still signed in.
                 if (correctLogin.Contains(ZallaTec.Dashboard.Resources.String.WUALALOGINFAILED) || correctLogin.Contains("Problem:"))
+                {
+                    loginCorrect = false;
                     break;
+                }
                 
             }
 
@@ -949,6 +962,10 @@ namespace ZallaTec.Dashboard.WPFViewModel
                         if (myResponse == null || myResponse.StatusCode != HttpStatusCode.OK)
                         {
                             result = System.Windows.MessageBox.Show(ZallaTec.Dashboard.Resources.Localization.NoInternetError, "Error", System.Windows.MessageBoxButton.OKCancel);
+                        }
+                        if (myResponse != null)
+                        {
+                            myResponse.Close();
                         }
 
                         if (result == System.Windows.MessageBoxResult.OK)
