@@ -375,6 +375,7 @@ namespace ZallaTec.Dashboard.WPFViewModel
                         hcvm.service.updateWSSLed(d.DiskPosition, 1);
                     }
                 }
+                registryKey.Close();
             }
             #endregion
 
@@ -420,6 +421,7 @@ namespace ZallaTec.Dashboard.WPFViewModel
                         hcvm.SmartBlink = false;
                     }
                 }
+                registryKey.Close();
 
                 hcvm.FanSpeed = hcvm.service.GetFanSpeed();
 
@@ -572,6 +574,7 @@ namespace ZallaTec.Dashboard.WPFViewModel
                     _smartBlink = false;
                 }
             }
+            registryKey.Close();
 
             // Fields are set directly; bindings read them once the view model becomes the
             // DataContext, so no change notification is needed yet.
