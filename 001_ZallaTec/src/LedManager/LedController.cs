@@ -996,6 +996,7 @@ namespace LedManager
                 case "FanSpeedMode": value = key.GetValue(FAN_SPEED_MODE_KEY).ToString();
                     break;
             }
+            key.Close();
 
             return value;
             
@@ -1109,6 +1110,7 @@ namespace LedManager
             {
                 key = Registry.LocalMachine.OpenSubKey(currentRegKey, RegistryKeyPermissionCheck.ReadWriteSubTree);
                 key.SetValue(LED_INTENSITY_KEY, intensity);
+                key.Close();
                 WriteLog("led intensity setted in registry at " + intensity);
                 return 1;
             }
@@ -1162,7 +1164,7 @@ namespace LedManager
                         // truncated to whole GiB. For example, 500,107,862,016 bytes gives 465,
                         // not 465.76.
                         double size = (Int64.Parse(drive["Size"].ToString())) / convertionSize;
-                        string serial = drive["SerialNumber"].ToString();
+                        string serial = Convert.ToString(drive["SerialNumber"]);
                         // A failed lookup parses to 0 here and still passes the position check
                         // below.
                         int.TryParse(sataPos, out sataPosition);
@@ -1200,7 +1202,7 @@ namespace LedManager
 
                 }
             }
-            catch (ManagementException e) { string er = "An error occurred while querying for WMI data: " + e.Message; }
+            catch (ManagementException e) { WriteLog("An error occurred while querying for WMI data: " + e.Message); }
             if (newList.Count >= 1)
             {
                 this.list = newList;
@@ -1257,7 +1259,7 @@ namespace LedManager
 
                 }
             }
-            catch (ManagementException e) { string er = "An error occurred while querying for WMI data: " + e.Message; }
+            catch (ManagementException e) { WriteLog("An error occurred while querying for WMI data: " + e.Message); }
             // As in DiskInfo, the previous smartList stays when no disk is found or WMI fails.
             if (newList.Count >= 1)
             {
@@ -1289,13 +1291,14 @@ namespace LedManager
                 right.StartInfo = start;
                 right.Start();
                 string toReturn = right.StandardOutput.ReadToEnd();
+                right.Close();
             }
             catch { }
 
+            Process prs = new Process();
             try
             {
                 WriteLog("start of CreateDiskSmartInfo for " + device);
-                Process prs = new Process();
                 prs.StartInfo.FileName = "testsmart.exe";
                 prs.StartInfo.Arguments = " " + device;
                 prs.StartInfo.UseShellExecute = false;
@@ -1360,7 +1363,7 @@ namespace LedManager
                             }
                             temp = prs.StandardOutput.ReadLine();
                         }
-                        while (!prs.StandardOutput.EndOfStream)
+                        while (temp != null)
                         {
                             string[] spltArray = temp.Split(null);
                             spltArray = RemoveBlank(spltArray);
@@ -1442,6 +1445,7 @@ namespace LedManager
             catch (Exception ex)
             {
                 WriteLog("error on CreateDiskSmartInfo erreor: " + ex.Message);
+                prs.Close();
             }
 
             // Attributes missing from the output are left as DiskSmartInfo starts them. An
@@ -1549,6 +1553,13 @@ namespace LedManager
             catch
             {
                 return "Couldn't retrieve info";
+            }
+            finally
+            {
+                if (keyDetails != null)
+                {
+                    keyDetails.Close();
+                }
             }
         }
 
