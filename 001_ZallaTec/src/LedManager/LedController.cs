@@ -913,7 +913,8 @@ namespace LedManager
                         File.Delete(logFile);
                     }
                 }
-                objFile = new StreamWriter(logFile, true);
+                // A writer of its own: a call on another thread cannot replace it before it is closed.
+                StreamWriter objFile = new StreamWriter(logFile, true);
                 objFile.WriteLine(DateTime.Now + "-> " + text);
                 objFile.Close();
                 objFile.Dispose();
