@@ -11,6 +11,7 @@ using LedManager;
 using System.Management;
 using System.ServiceModel;
 using System.Reflection;							
+using System.Runtime.CompilerServices;
 
 namespace DraraRix
 {
@@ -69,7 +70,7 @@ namespace DraraRix
 
         /// <summary>
         /// Per-bay state. listDisk is 1 when a disk is present and 0 when absent. listSmart holds
-        /// the temperature state: 1 below 60°C, 2 from 60 to under 65, 3 above 65. listSmartPb is 1
+        /// the temperature state: 1 below 60°C, 2 from 60 to under 65, 3 from 65 up. listSmartPb is 1
         /// when SMART is ok and 3 when an attribute is below its threshold. listEventNotification
         /// is 1 once the bad-SMART event has been logged for that bay.
         /// </summary>
@@ -194,11 +195,17 @@ namespace DraraRix
             {
                 smartBlinkKey = Microsoft.Win32.Registry.LocalMachine.OpenSubKey(currentRegKey, Microsoft.Win32.RegistryKeyPermissionCheck.ReadSubTree);
                 smartValue = smartBlinkKey.GetValue("Smart Blink").ToString();
-                smartBlinkKey.Close();
             }
             catch
             {
                 WriteLog("Unenable to read Smart blink : use of default value");
+            }
+            finally
+            {
+                if (smartBlinkKey != null)
+                {
+                    smartBlinkKey.Close();
+                }
             }
 
             if (smartValue == "0")
@@ -286,7 +293,11 @@ namespace DraraRix
             host.Close();
             WriteLog("host closed");
             eventLog1.WriteEntry("garvofen hwm stop");
-            watcher.Stop();
+            // The worker creates the watcher; it is missing when the worker has not got that far.
+            if (watcher != null)
+            {
+                watcher.Stop();
+            }
         }
         /// <summary>
         /// Starts a fresh worker, which rereads the settings and builds a new watcher.
@@ -346,7 +357,7 @@ namespace DraraRix
                         {
                             listSmart[disk.DiskPosition] = 1;
                         }
-                        if (disk.SmartTemp > 65)
+                        if (disk.SmartTemp >= 65)
                         {
                             listSmart[disk.DiskPosition] = 3;
                             flagHddTemp = false;
@@ -442,9 +453,16 @@ namespace DraraRix
 
             if (result != -1)
             {
-                iRService.SetLedMode(LedController.POSILOCK, tempLevel);
-                iRService.SetLedMode(LedController.USBONOFF, tempLevel);
-                WriteLog("set start up intensity at " + tempLevel);
+                try
+                {
+                    iRService.SetLedMode(LedController.POSILOCK, tempLevel);
+                    iRService.SetLedMode(LedController.USBONOFF, tempLevel);
+                    WriteLog("set start up intensity at " + tempLevel);
+                }
+                catch
+                {
+                    WriteLog("set start up intensity failed");
+                }
             }
             int result2;
 
@@ -466,23 +484,30 @@ namespace DraraRix
             catch
             { }
 
-            // This call is outside any try, so an exception here ends the worker before initLeds
-            // runs and before the watcher starts.
-            LedManager.LedController.ResumeMode tempResume = iRService.GetUSBPowerResume();
-            string resultResume;
-            if (tempResume == LedManager.LedController.ResumeMode.POWER_ON)
+            // A failed read leaves the stored value as it is, and the worker goes on to initLeds
+            // and the watcher.
+            try
             {
-                resultResume = "on";
+                LedManager.LedController.ResumeMode tempResume = iRService.GetUSBPowerResume();
+                string resultResume;
+                if (tempResume == LedManager.LedController.ResumeMode.POWER_ON)
+                {
+                    resultResume = "on";
+                }
+                else if (tempResume == LedController.ResumeMode.POWER_OFF)
+                {
+                    resultResume = "off";
+                }
+                else
+                {
+                    resultResume = "last";
+                }
+                managerLed.SetRegValue("After Power Fail", resultResume);
             }
-            else if (tempResume == LedController.ResumeMode.POWER_OFF)
+            catch
             {
-                resultResume = "off";
+                WriteLog("get power resume mode failed");
             }
-            else
-            {
-                resultResume = "last";
-            }
-            managerLed.SetRegValue("After Power Fail", resultResume);
 
             try
             {
@@ -552,8 +577,10 @@ namespace DraraRix
         /// <summary>
         /// Order: clear presence, refresh SMART, scan WMI to fill listDisk, draw the bays, then
         /// apply temperatures. Only ManagementException is caught here. Any other exception reaches
-        /// OnStartWorker's catch, and the watcher is then not started.
+        /// OnStartWorker's catch, and the watcher is then not started. A rescan and a commit never
+        /// run at once, so no commit sees the presence cleared by BeginComit.
         /// </summary>
+        [MethodImpl(MethodImplOptions.Synchronized)]
         private void initLeds()
         {
             WriteLog("start of init led");
@@ -681,11 +708,13 @@ namespace DraraRix
         /// Runs on a WMI thread. Presence is rebuilt by rescanning every disk instead of reading
         /// the event's instance, so insertions and removals are handled the same way.
         /// </summary>
+        [MethodImpl(MethodImplOptions.Synchronized)]
         private void watcher_EventArrived(object sender, EventArrivedEventArgs e)
         {
             WriteLog("----------------------------------------------------------------------------------------------------");
             WriteLog("----------------------->                 new  disk event              <-----------------------------");
             WriteLog("----------------------------------------------------------------------------------------------------");
+            int[] lastPresence = (int[])listDisk.Clone();
             BeginComit();
             try
             {
@@ -723,6 +752,9 @@ namespace DraraRix
             catch (ManagementException err)
             {
                 string toDisplay = "An error occurred while querying for WMI data: " + err.Message;
+                WriteLog(toDisplay);
+                // A failed rescan leaves the bays as the last scan found them.
+                lastPresence.CopyTo(listDisk, 0);
             }
         }
 
@@ -731,6 +763,7 @@ namespace DraraRix
         /// commit. LED codes used: 0 off, 1 steady, 3 bad SMART, 4 hot. The branches are tested in
         /// order and the first match wins.
         /// </summary>
+        [MethodImpl(MethodImplOptions.Synchronized)]
         private void CommitDisk()
         {
             smartBlink = readSmartBlinkValue();
@@ -762,7 +795,7 @@ namespace DraraRix
                     }
                     else if (listDisk[i] == 1)
                     {
-                        if ((listSmart[i] != 2) && (listSmartPb[i] == 1))
+                        if ((listSmart[i] != 2) && (listSmart[i] != 3) && (listSmartPb[i] == 1))
                         {
                             try
                             {
@@ -774,7 +807,7 @@ namespace DraraRix
                                 WriteLog("error occured while trying to update LED at position  " + i + " (LED STEADY BLUE)");
                             }
                         }
-                        else if ((listSmart[i] != 2) && (listSmartPb[i] == 3))
+                        else if ((listSmart[i] != 2) && (listSmart[i] != 3) && (listSmartPb[i] == 3))
                         {
                             if (smartBlink)
                             {
@@ -886,6 +919,13 @@ namespace DraraRix
             {
                 return "Couldn't retreive info";
             }
+            finally
+            {
+                if (allDeviceKey != null)
+                {
+                    allDeviceKey.Close();
+                }
+            }
         }
 
         /// <summary>
@@ -958,7 +998,8 @@ namespace DraraRix
                         File.Delete(logFile);
                 }
 
-                objFile = new System.IO.StreamWriter(logFile, true);
+                // A writer of its own: a call on another thread cannot replace it before it is closed.
+                System.IO.StreamWriter objFile = new System.IO.StreamWriter(logFile, true);
                 objFile.WriteLine(DateTime.Now + "-> " + text);
                 objFile.Close();
                 objFile.Dispose();

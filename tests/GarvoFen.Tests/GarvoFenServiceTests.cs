@@ -1,6 +1,8 @@
 using System;
 using System.IO;
 using System.Linq;
+using System.Reflection;
+using System.ServiceModel;
 using LedManager;
 using Xunit;
 
@@ -58,7 +60,7 @@ namespace GarvoFen.Tests
             Assert.Contains(Appliance.Events(), e => e.Contains("Warning the disk number 2 is too hot"));
             Assert.False(File.Exists(Appliance.ShutdownFile));
 
-            Appliance.SetDisks(Appliance.Disk(1, 40, Appliance.SmartOk), Appliance.Disk(2, 70, Appliance.SmartOk), Appliance.Disk(4, 42, Appliance.SmartOk));
+            Appliance.SetDisks(Appliance.Disk(1, 40, Appliance.SmartOk), Appliance.Disk(2, 65, Appliance.SmartOk), Appliance.Disk(4, 42, Appliance.SmartOk));
             running.Call("TimerHDDProc");
             Assert.True(Appliance.Within(10, () => File.Exists(Appliance.ShutdownFile)));
             Assert.Contains("/s /t 30 /d p:5:19 /c \"" + LedController.warningMsg + "\" /f", File.ReadAllText(Appliance.ShutdownFile));
@@ -68,6 +70,17 @@ namespace GarvoFen.Tests
             running.Call("TimerHDDProc");
             Assert.Equal(SteadyBlue, Appliance.Board("led.0"));
             Assert.Equal(SteadyBlue, BayLed(2));
+        }
+
+        [Fact]
+        public void AWorkerWhoseChannelFailsEndsWithoutAnException()
+        {
+            DraraRix.GarvoFen service = new DraraRix.GarvoFen();
+            IRemoteService channel = new ChannelFactory<IRemoteService>(new NetNamedPipeBinding() { TransferMode = TransferMode.Streamed }, Appliance.PipeAddress).CreateChannel();
+            ((ICommunicationObject)channel).Abort();
+            typeof(DraraRix.GarvoFen).GetField("iRService", BindingFlags.NonPublic | BindingFlags.Instance).SetValue(service, channel);
+            typeof(DraraRix.GarvoFen).GetMethod("OnStartWorker", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(service, null);
+            Assert.Null(service.watcher);
         }
 
         [Fact]
@@ -99,6 +112,23 @@ namespace GarvoFen.Tests
 
             Appliance.SetDisks(Appliance.BaselineDisks);
             Assert.True(Appliance.Within(20, () => BayLed(4) == SteadyBlue));
+        }
+
+        [Fact]
+        public void AFailedRescanKeepsTheBaysAndTheTemperatureCheck()
+        {
+            File.Delete(Appliance.DisksFile);
+            running.Call("watcher_EventArrived", null, null);
+            Appliance.SetDisks(Appliance.BaselineDisks);
+            running.Call("TimerHDDProc");
+
+            Appliance.SetDisks(Appliance.Disk(1, 40, Appliance.SmartOk), Appliance.Disk(2, 62, Appliance.SmartOk), Appliance.Disk(4, 42, Appliance.SmartOk));
+            running.Call("TimerHDDProc");
+            Assert.Equal(LedController.LED_BLINK_RED.ToString(), BayLed(2));
+
+            Appliance.SetDisks(Appliance.BaselineDisks);
+            running.Call("TimerHDDProc");
+            Assert.Equal(SteadyBlue, BayLed(2));
         }
 
         [Fact]
