@@ -23,7 +23,16 @@ namespace ZallaTec.Dashboard.Health
             List<DiskInfo> diskInfo = new List<DiskInfo>();
 
             // The empty list built above is replaced by whatever the service returns.
-            diskInfo = client.GetDisksInfo();
+            try
+            {
+                diskInfo = client.GetDisksInfo();
+            }
+            catch
+            {
+                // On a failed call the factory, and the channel it made, are aborted, not left open.
+                channelFactory.Abort();
+                throw;
+            }
 
             channelFactory.Close();
 

@@ -21,7 +21,17 @@ namespace ZallaTec.Dashboard.Health
 
             IRemoteService client = RemoteServiceChannel.Create(channelFactory);
 
-            int  fanSpeed = client.GetFanSpeed();
+            int  fanSpeed;
+            try
+            {
+                fanSpeed = client.GetFanSpeed();
+            }
+            catch
+            {
+                // On a failed call the factory, and the channel it made, are aborted, not left open.
+                channelFactory.Abort();
+                throw;
+            }
 
             // The speed is already read, so the channel can be closed before the result is judged.
             channelFactory.Close();
