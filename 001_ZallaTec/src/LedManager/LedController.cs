@@ -1440,12 +1440,14 @@ namespace LedManager
                     }
                     temp = prs.StandardOutput.ReadLine();
                 }
-                prs.Close();
                 WriteLog("end of CreateDiskSmartInfo");
             }
             catch (Exception ex)
             {
                 WriteLog("error on CreateDiskSmartInfo erreor: " + ex.Message);
+            }
+            finally
+            {
                 prs.Close();
             }
 
