@@ -118,12 +118,12 @@ namespace DraraRix
             InitializeComponent();
             if (LedController.GetPlatform() == LedController.Platform.X64)
             {
-                currentRegKey = "SOFTWARE\\Wow6432Node\\Garvofen";
+                currentRegKey = LedController.HKLMNT6;
                 WriteLog("platform = x64");
             }
             else
             {
-                currentRegKey = "SOFTWARE\\Garvofen";
+                currentRegKey = LedController.HKLMNT5;
                 WriteLog("platform = x86");
             }
         }
@@ -194,7 +194,7 @@ namespace DraraRix
             try
             {
                 smartBlinkKey = Microsoft.Win32.Registry.LocalMachine.OpenSubKey(currentRegKey, Microsoft.Win32.RegistryKeyPermissionCheck.ReadSubTree);
-                smartValue = smartBlinkKey.GetValue("Smart Blink").ToString();
+                smartValue = smartBlinkKey.GetValue(LedController.SMART_BLINK_KEY).ToString();
             }
             catch
             {
@@ -345,37 +345,37 @@ namespace DraraRix
                     foreach (DiskInfo disk in disksInfoObj)
                     {
                         WriteLog("disk: " + disk.DiskPosition + "-> " + disk.SmartTemp + "°C");
-                        if (disk.SmartTemp < 65 && disk.SmartTemp >= 60)
+                        if (disk.SmartTemp < LedController.temperaturebound2 && disk.SmartTemp >= LedController.temperaturebound1)
                         {
-                            iRService.updateWSSLed(disk.DiskPosition, 2);
+                            iRService.updateWSSLed(disk.DiskPosition, LedController.HDD_HOT);
                             WriteLog(" !!!! HDD " + disk.DiskPosition + "too Hot: " + disk.SmartTemp + "°C");
-                            eventLog1.WriteEntry("Warning the disk number " + disk.DiskPosition + " is too hot", System.Diagnostics.EventLogEntryType.Warning);
-                            listSmart[disk.DiskPosition] = 2;
+                            eventLog1.WriteEntry(LedController.diskNberMsg + disk.DiskPosition + LedController.toHotMsg, System.Diagnostics.EventLogEntryType.Warning);
+                            listSmart[disk.DiskPosition] = LedController.HDD_TEMP_EXCEED_1;
                             flagHddTemp = false;
                         }
-                        if (disk.SmartTemp < 60)
+                        if (disk.SmartTemp < LedController.temperaturebound1)
                         {
-                            listSmart[disk.DiskPosition] = 1;
+                            listSmart[disk.DiskPosition] = LedController.HDD_TEMP_GOOD;
                         }
-                        if (disk.SmartTemp >= 65)
+                        if (disk.SmartTemp >= LedController.temperaturebound2)
                         {
-                            listSmart[disk.DiskPosition] = 3;
+                            listSmart[disk.DiskPosition] = LedController.HDD_TEMP_EXCEED_2;
                             flagHddTemp = false;
-                            iRService.updateWSSLed(disk.DiskPosition, 2);
+                            iRService.updateWSSLed(disk.DiskPosition, LedController.HDD_HOT);
                             // Both events are written before Shutdown so the cause is in the event
                             // log.
-                            eventLog1.WriteEntry("Warning the disk number " + disk.DiskPosition + " Exceed the limits of functioning", System.Diagnostics.EventLogEntryType.Warning);
-                            eventLog1.WriteEntry("The System will shutdown to avoid damages, check eventlog for more information", System.Diagnostics.EventLogEntryType.Warning);
+                            eventLog1.WriteEntry(LedController.diskNberMsg + disk.DiskPosition + LedController.toHotMsg2, System.Diagnostics.EventLogEntryType.Warning);
+                            eventLog1.WriteEntry(LedController.warningMsg, System.Diagnostics.EventLogEntryType.Warning);
                             managerLed.Shutdown();
                         }
                     }
                     if (flagHddTemp && flagFan)
                     {
-                        iRService.SetLedMode(0, ((short)LedController.LedMode.MODE_LED_STEADY_ON));
+                        iRService.SetLedMode(LedController.FRONT_LED_MODE, ((short)LedController.LedMode.MODE_LED_STEADY_ON));
                     }
                     else if (!flagHddTemp || !flagFan)
                     {
-                        iRService.SetLedMode(0, ((short)LedController.LedMode.MODE_LED_ERROR));
+                        iRService.SetLedMode(LedController.FRONT_LED_MODE, ((short)LedController.LedMode.MODE_LED_ERROR));
                         // In the error state the position-lock and USB LEDs are switched off,
                         // leaving only the front error LED lit.
                         iRService.SetLedMode(LedController.POSILOCK, ((short)LedController.LedMode.MODE_LED_NO_LIGHT)); // Desactive Position Lock
@@ -411,19 +411,19 @@ namespace DraraRix
                 return;
             }
 
-            if (fanSpeed < 300)
+            if (fanSpeed < LedController.FAN_MINI_SPEED)
             {
                 eventLog1.WriteEntry("Warning the Fan is in Fault state", System.Diagnostics.EventLogEntryType.Error);
                 flagFan = false;
                 WriteLog("Fan speed to low !!");
             }
-            else if (fanSpeed > 300)
+            else if (fanSpeed > LedController.FAN_MINI_SPEED)
                 flagFan = true;
             if (!flagFan)
             {
                 try
                 {
-                    iRService.SetLedMode(0, ((short)LedController.LedMode.MODE_LED_ERROR));
+                    iRService.SetLedMode(LedController.FRONT_LED_MODE, ((short)LedController.LedMode.MODE_LED_ERROR));
                     WriteLog("Error with Fan");
                 }
                 catch
@@ -437,7 +437,7 @@ namespace DraraRix
         {
             // The default 7 maps to INTENSITY_100, so a failed read starts the LEDs at full
             // brightness. A return of -1 skips setting them.
-            int result = 7;
+            int result = LedController.DEFAULT_LED_INT;
 
 
             try
@@ -469,15 +469,14 @@ namespace DraraRix
             try
             {
                 result2 = iRService.GetFanMode();
-                // The value name contains two spaces between Speed and Mode, and readers must use
-                // the exact same name. Mode 1 is stored as "optimal", anything else as "maximum".
-                if (result2 == 1)
+                // The duty-cycle mode is stored as "optimal", anything else as "maximum".
+                if (result2 == LedController.FAN_MODE_DUTY_CYCLE)
                 {
-                    managerLed.SetRegValue("Fan Speed  Mode", "optimal");
+                    managerLed.SetRegValue(LedController.FAN_SPEED_MODE_KEY, LedController.DEFAULT_FAN_SPEED_MODE);
                 }
                 else
                 {
-                    managerLed.SetRegValue("Fan Speed  Mode", "maximum");
+                    managerLed.SetRegValue(LedController.FAN_SPEED_MODE_KEY, LedController.DEFAULT_FAN_SPEED_MODE_MAX);
                 }
                 WriteLog("set fanmode at " + result2);
             }
@@ -492,17 +491,17 @@ namespace DraraRix
                 string resultResume;
                 if (tempResume == LedManager.LedController.ResumeMode.POWER_ON)
                 {
-                    resultResume = "on";
+                    resultResume = LedController.AFTER_POWER_FAIL_ON;
                 }
                 else if (tempResume == LedController.ResumeMode.POWER_OFF)
                 {
-                    resultResume = "off";
+                    resultResume = LedController.AFTER_POWER_FAIL_OFF;
                 }
                 else
                 {
-                    resultResume = "last";
+                    resultResume = LedController.AFTER_POWER_FAIL_LAST;
                 }
-                managerLed.SetRegValue("After Power Fail", resultResume);
+                managerLed.SetRegValue(LedController.AFTER_POWER_FAIL_KEY, resultResume);
             }
             catch
             {
@@ -587,7 +586,7 @@ namespace DraraRix
             BeginComit();
             try
             {
-                iRService.SetLedMode(0, ((short)LedController.LedMode.MODE_LED_STEADY_ON));
+                iRService.SetLedMode(LedController.FRONT_LED_MODE, ((short)LedController.LedMode.MODE_LED_STEADY_ON));
                 iRService.UpdateDiskInfo();
                 iRService.UpdateSmartDiskInfo();
                 SmartInfoCollect();
@@ -692,13 +691,13 @@ namespace DraraRix
                 // no LED or event is raised here.
                 if (smartPb && smartBlink)
                 {
-                    iRService.updateWSSLed(smartDisk.DiskPosition, 3); // 3 = BAD SMART
-                    listSmartPb[smartDisk.DiskPosition] = 3; // 3 = BAD SMART
+                    iRService.updateWSSLed(smartDisk.DiskPosition, LedController.HDD_BAD_SMART);
+                    listSmartPb[smartDisk.DiskPosition] = LedController.HDD_BAD_SMART;
                     WriteLog("listSmartPb[" + listSmartPb[smartDisk.DiskPosition] + "] = BAD SMART");
                 }
                 else if (!smartPb)
                 {
-                    listSmartPb[smartDisk.DiskPosition] = 1;
+                    listSmartPb[smartDisk.DiskPosition] = LedController.HDD_HEALTHY;
                 }
                 WriteLog("smart of disk " + smartDisk.DiskPosition + " : " + result);
             }
@@ -785,7 +784,7 @@ namespace DraraRix
                     {
                         try
                         {
-                            iRService.updateWSSLed(i, 0);
+                            iRService.updateWSSLed(i, LedController.HDD_NOT_PRESENT);
                             WriteLog("disk " + i + "presence: " + listDisk[i] + i + " - not present");
                         }
                         catch
@@ -795,11 +794,11 @@ namespace DraraRix
                     }
                     else if (listDisk[i] == 1)
                     {
-                        if ((listSmart[i] != 2) && (listSmart[i] != 3) && (listSmartPb[i] == 1))
+                        if ((listSmart[i] != LedController.HDD_TEMP_EXCEED_1) && (listSmart[i] != LedController.HDD_TEMP_EXCEED_2) && (listSmartPb[i] == LedController.HDD_HEALTHY))
                         {
                             try
                             {
-                                iRService.updateWSSLed(i, 1);
+                                iRService.updateWSSLed(i, LedController.HDD_HEALTHY);
                                 WriteLog("tab[" + i + "] = " + listDisk[i]);
                             }
                             catch
@@ -807,13 +806,13 @@ namespace DraraRix
                                 WriteLog("error occured while trying to update LED at position  " + i + " (LED STEADY BLUE)");
                             }
                         }
-                        else if ((listSmart[i] != 2) && (listSmart[i] != 3) && (listSmartPb[i] == 3))
+                        else if ((listSmart[i] != LedController.HDD_TEMP_EXCEED_1) && (listSmart[i] != LedController.HDD_TEMP_EXCEED_2) && (listSmartPb[i] == LedController.HDD_BAD_SMART))
                         {
                             if (smartBlink)
                             {
                                 try
                                 {
-                                    iRService.updateWSSLed(i, 3); // 3 = BAD SMART
+                                    iRService.updateWSSLed(i, LedController.HDD_BAD_SMART);
                                 }
                                 catch
                                 {
@@ -830,11 +829,11 @@ namespace DraraRix
                                 listEventNotification[i] = 1;
                             }
                         }
-                        else if ((listSmart[i] == 2) || (listSmart[i] == 3))
-                        { // 2 or 3 HDDWARN
+                        else if ((listSmart[i] == LedController.HDD_TEMP_EXCEED_1) || (listSmart[i] == LedController.HDD_TEMP_EXCEED_2))
+                        {
                             try
                             {
-                                iRService.updateWSSLed(i, 4);
+                                iRService.updateWSSLed(i, LedController.HDD_TO_HOT);
                                 WriteLog("tab[" + i + "] = " + listDisk[i]);
                             }
                             catch
@@ -842,13 +841,13 @@ namespace DraraRix
                                 WriteLog("error occured while trying to update LED at position  " + i + " (HDD HOT)");
                             }
                         }
-                        else if ((listSmart[i] != 2) || (listSmart[i] != 3))
+                        else if ((listSmart[i] != LedController.HDD_TEMP_EXCEED_1) || (listSmart[i] != LedController.HDD_TEMP_EXCEED_2))
                         {
-                            if (listSmartPb[i] != 3)
+                            if (listSmartPb[i] != LedController.HDD_BAD_SMART)
                             {
                                 try
                                 {
-                                    iRService.updateWSSLed(i, 1);
+                                    iRService.updateWSSLed(i, LedController.HDD_HEALTHY);
                                 }
                                 catch
                                 {
@@ -896,7 +895,7 @@ namespace DraraRix
             Microsoft.Win32.RegistryKey allDeviceKey = null;
 
             string usbId = _pnpDeviceId;
-            string xpathKey = "SYSTEM\\CurrentControlSet\\Enum\\" + usbId;
+            string xpathKey = LedController.IDE_ENUM_KEY + usbId;
             String position = null;
             try
             {

@@ -539,7 +539,6 @@ namespace LedManager
         /// </summary>
         public void SetLedIntensity(int mode, int level)
         {
-            int ledMode = 0;
             int ledLevel = 0x04;
             switch (level)
             {
@@ -571,7 +570,7 @@ namespace LedManager
                     ledLevel = LED_FRONT_LVL_4;
                     break;
             }
-            SetLedMode((Int16)ledMode, (Int16)ledLevel);
+            SetLedMode(FRONT_LED_MODE, (Int16)ledLevel);
         }
 
         /// <summary>
@@ -1059,8 +1058,8 @@ namespace LedManager
             try { key.GetValue(FAN_SPEED_MODE_KEY).ToString(); }
             catch
             {
-                // Fan mode 1 is FAN_MODE_DUTY_CYCLE, applied alongside the "optimal" default.
-                this.SetFanMode(1);
+                // The duty-cycle fan mode is applied alongside the "optimal" default.
+                this.SetFanMode(FAN_MODE_DUTY_CYCLE);
                 key.SetValue(FAN_SPEED_MODE_KEY, DEFAULT_FAN_SPEED_MODE, RegistryValueKind.String);
                 WriteLog("Fan Speed  Mode updated ");
             }
@@ -1575,12 +1574,12 @@ namespace LedManager
             int mode = 0;
             int speed = 0;
             int nb = 0;
-            // Switches to FAN_MODE_MANUAL_DUTY_CYCLE (3) and writes the duty value, repeating
+            // Switches to FAN_MODE_MANUAL_DUTY_CYCLE and writes the duty value, repeating
             // until SetFanMode returns 1. speed is never reset, so once the duty write has
             // returned 1 it is not repeated on later mode retries.
             while (mode != 1)
             {
-                mode = SetFanMode(3);
+                mode = SetFanMode(FAN_MODE_MANUAL_DUTY_CYCLE);
                 int nbrinc = 0;
                 while (speed != 1)
                 {

@@ -41,7 +41,7 @@ namespace ZallaTec.Dashboard.Health
             foreach (DiskInfo disk in diskInfo)
             {
                 // Only temperatures from 60 up to, but not including, 65 mark a disk as hot.
-                if (disk.SmartTemp >= 60 && disk.SmartTemp < 65)
+                if (disk.SmartTemp >= LedController.temperaturebound1 && disk.SmartTemp < LedController.temperaturebound2)
                 {
                     diskError = true;
                     // Each hot bay is appended quoted with a trailing space, e.g. two hot bays 1

@@ -38,7 +38,7 @@ namespace ZallaTec.Dashboard.Health
 
             // Any reading below 300 fails the check and raises the slow-fan alert; exactly 300
             // counts as normal.
-            if( fanSpeed <300)
+            if( fanSpeed <LedController.FAN_MINI_SPEED)
             {
                 return new ActionResult<bool>(false, Localization.FanSlow);
             }

@@ -272,18 +272,18 @@ namespace ZallaTec.Dashboard.WPFViewModel
                 // position sends 0.
                 switch (hcvm.LedIntensity)
                 {
-                    case 0: myValue = 0; break;
-                    case 1: myValue = 4; break;
-                    case 2: myValue = 2; break;
-                    case 3: myValue = 6; break;
-                    case 4: myValue = 1; break;
-                    case 5: myValue = 5; break;
-                    case 6: myValue = 3; break;
-                    case 7: myValue = 7; break;
-                    default: myValue = 0; break;
+                    case 0: myValue = LedManager.LedController.LED_LVL_0; break;
+                    case 1: myValue = LedManager.LedController.LED_LVL_1; break;
+                    case 2: myValue = LedManager.LedController.LED_LVL_2; break;
+                    case 3: myValue = LedManager.LedController.LED_LVL_3; break;
+                    case 4: myValue = LedManager.LedController.LED_LVL_4; break;
+                    case 5: myValue = LedManager.LedController.LED_LVL_5; break;
+                    case 6: myValue = LedManager.LedController.LED_LVL_6; break;
+                    case 7: myValue = LedManager.LedController.LED_LVL_7; break;
+                    default: myValue = LedManager.LedController.LED_LVL_0; break;
                 }
-                hcvm.service.SetLedMode(2, myValue);
-                hcvm.service.SetLedMode(4, myValue);
+                hcvm.service.SetLedMode(LedManager.LedController.POSILOCK, myValue);
+                hcvm.service.SetLedMode(LedManager.LedController.USBONOFF, myValue);
             }
             #endregion
         }
@@ -313,9 +313,9 @@ namespace ZallaTec.Dashboard.WPFViewModel
                 // Only FanMode 1 saves as maximum; 0 and any other value save as optimal.
                 switch (hcvm.FanMode)
                 {
-                    case 0: action = "optimal"; break;
-                    case 1: action = "maximum"; break;
-                    default: action = "optimal"; break;
+                    case 0: action = LedManager.LedController.DEFAULT_FAN_SPEED_MODE; break;
+                    case 1: action = LedManager.LedController.DEFAULT_FAN_SPEED_MODE_MAX; break;
+                    default: action = LedManager.LedController.DEFAULT_FAN_SPEED_MODE; break;
                 }
                 hcvm.service.SetDutyCycle(action);
 
@@ -325,14 +325,14 @@ namespace ZallaTec.Dashboard.WPFViewModel
                 // registry as text.
                 switch (hcvm.UsbPowerResume)
                 {
-                    case 0: mode = "last"; hcvm.service.SetUSBPowerResume(LedManager.LedController.ResumeMode.LAST_STATE); break;
-                    case 1: mode = "off"; hcvm.service.SetUSBPowerResume(LedManager.LedController.ResumeMode.POWER_OFF); break;
-                    case 2: mode = "on"; hcvm.service.SetUSBPowerResume(LedManager.LedController.ResumeMode.POWER_ON); break;
-                    default: mode = "last"; hcvm.service.SetUSBPowerResume(LedManager.LedController.ResumeMode.LAST_STATE); break;
+                    case 0: mode = LedManager.LedController.AFTER_POWER_FAIL_LAST; hcvm.service.SetUSBPowerResume(LedManager.LedController.ResumeMode.LAST_STATE); break;
+                    case 1: mode = LedManager.LedController.AFTER_POWER_FAIL_OFF; hcvm.service.SetUSBPowerResume(LedManager.LedController.ResumeMode.POWER_OFF); break;
+                    case 2: mode = LedManager.LedController.AFTER_POWER_FAIL_ON; hcvm.service.SetUSBPowerResume(LedManager.LedController.ResumeMode.POWER_ON); break;
+                    default: mode = LedManager.LedController.AFTER_POWER_FAIL_LAST; hcvm.service.SetUSBPowerResume(LedManager.LedController.ResumeMode.LAST_STATE); break;
                 }
 
                 LedManager.LedController l = new LedManager.LedController();
-                l.SetRegValue("After Power Fail", mode);
+                l.SetRegValue(LedManager.LedController.AFTER_POWER_FAIL_KEY, mode);
                 // Stored as the string "1" or "0", not as a number.
                 string power = "0";
                 if (hcvm.UsbPower)
@@ -340,7 +340,7 @@ namespace ZallaTec.Dashboard.WPFViewModel
                     power = "1";
                 }
                 hcvm.service.SetUSBPower(hcvm.UsbPower);
-                l.SetRegValue("Power Usb", power);
+                l.SetRegValue(LedManager.LedController.POWER_USB_KEY, power);
 
                 // Refreshed before the LED loop so that SmartStatus reflects the current SMART
                 // results.
@@ -362,7 +362,7 @@ namespace ZallaTec.Dashboard.WPFViewModel
                         // With blinking on, disks that pass are left untouched.
                         if (!d.SmartStatus)
                         {
-                            hcvm.service.updateWSSLed(d.DiskPosition, 3);
+                            hcvm.service.updateWSSLed(d.DiskPosition, LedManager.LedController.HDD_BAD_SMART);
                         }
                     }
                 }
@@ -371,8 +371,8 @@ namespace ZallaTec.Dashboard.WPFViewModel
                     registryKey.SetValue(global::ZallaTec.Dashboard.Resources.String.LACIEREGVALUE, 0);
                     foreach (DiskInfo d in hcvm.DiskInfos)
                     {
-                        // With blinking off, every disk is set to 1, whether failing or not.
-                        hcvm.service.updateWSSLed(d.DiskPosition, 1);
+                        // With blinking off, every disk is set to healthy, whether failing or not.
+                        hcvm.service.updateWSSLed(d.DiskPosition, LedManager.LedController.HDD_HEALTHY);
                     }
                 }
                 registryKey.Close();
@@ -429,9 +429,9 @@ namespace ZallaTec.Dashboard.WPFViewModel
                 // Same mapping as the constructor: only device mode 3 shows as maximum.
                 switch (mode)
                 {
-                    case 1: hcvm.FanMode = 0; break;
-                    case 3: hcvm.FanMode = 1; break;
-                    case 2: hcvm.FanMode = 0; break;
+                    case LedManager.LedController.FAN_MODE_DUTY_CYCLE: hcvm.FanMode = 0; break;
+                    case LedManager.LedController.FAN_MODE_MANUAL_DUTY_CYCLE: hcvm.FanMode = 1; break;
+                    case LedManager.LedController.FAN_MODE_MANUAL_RPM: hcvm.FanMode = 0; break;
                     default: hcvm.FanMode = 0; break;
                 }
 
@@ -493,11 +493,11 @@ namespace ZallaTec.Dashboard.WPFViewModel
             // key is named under Wow6432Node explicitly.
             if (LedManager.LedController.GetPlatform() == LedManager.LedController.Platform.X64)
             {
-                REGKEY = @"SOFTWARE\Wow6432Node\Garvofen";
+                REGKEY = LedManager.LedController.HKLMNT6;
             }
             else
             {
-                REGKEY = @"SOFTWARE\Garvofen";
+                REGKEY = LedManager.LedController.HKLMNT5;
             }
 
             // Starting of the GarvoFen Service.
@@ -585,9 +585,9 @@ namespace ZallaTec.Dashboard.WPFViewModel
             // 1 (maximum), which matches what ValidateCommand sends back.
             switch (mode)
             {
-                case 1: _fanMode = 0; break;
-                case 3: _fanMode = 1; break;
-                case 2: _fanMode = 0; break;
+                case LedManager.LedController.FAN_MODE_DUTY_CYCLE: _fanMode = 0; break;
+                case LedManager.LedController.FAN_MODE_MANUAL_DUTY_CYCLE: _fanMode = 1; break;
+                case LedManager.LedController.FAN_MODE_MANUAL_RPM: _fanMode = 0; break;
                 default: _fanMode = 0; break;
             }
 
