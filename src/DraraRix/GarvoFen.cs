@@ -337,8 +337,7 @@ namespace DraraRix
                 try
                 {
                     iRService.UpdateDiskInfo();
-                    List<DiskInfo> disksInfoObj = new List<DiskInfo>();
-                    disksInfoObj = iRService.GetDisksInfo();
+                    List<DiskInfo> disksInfoObj = iRService.GetDisksInfo();
                     // Reset on every tick, so the front LED recovers once every disk reads below
                     // 60°C.
                     flagHddTemp = true;
@@ -448,7 +447,7 @@ namespace DraraRix
             {
                 WriteLog("get intensity failed");
             }
-            WriteLog("ledintensity = " + (Int16)result);
+            WriteLog("ledintensity = " + result);
             Int16 tempLevel = GetLevelFromInt(result);
 
             if (result != -1)
@@ -511,7 +510,6 @@ namespace DraraRix
             try
             {
                 initLeds();
-                watcher = new ManagementEventWatcher();
                 // WMI polls every 5 seconds for creation, deletion or change of any
                 // Win32_DiskDrive. Each event triggers a full rescan in watcher_EventArrived.
                 WqlEventQuery query = new WqlEventQuery
@@ -600,8 +598,6 @@ namespace DraraRix
                     {
                         int diskPosition = 0;
                         string position = GetSataPosition(wmi_HD["PNPDeviceId"].ToString());
-                        String diskDeviceId = wmi_HD["DeviceId"].ToString();
-                        String diskCaption = wmi_HD["Caption"].ToString();
                         // When GetSataPosition returns its failure text, TryParse leaves 0, so the
                         // disk lands in slot 0, which the bay loops ignore. Positions above 5 are
                         // treated as external.
@@ -625,9 +621,8 @@ namespace DraraRix
                 CommitDisk();
                 TimerHDDProc();
             }
-            catch (ManagementException e)
+            catch (ManagementException)
             {
-                string toDisplay = "An error occurred while querying for WMI data: " + e.Message;
                 WriteLog("fail init leds");
             }
         }
@@ -640,8 +635,7 @@ namespace DraraRix
         private void SmartInfoCollect()
         {
             WriteLog("SmartInfoCollect");
-            List<DiskSmartInfo> disksInfoObj = new List<DiskSmartInfo>();
-            disksInfoObj = iRService.GetDisksSmartInfo();
+            List<DiskSmartInfo> disksInfoObj = iRService.GetDisksSmartInfo();
             bool smartPb = false;
             string result = null;
             foreach (DiskSmartInfo smartDisk in disksInfoObj)
@@ -725,8 +719,6 @@ namespace DraraRix
                     {
                         int diskPosition = 0;
                         string position = GetSataPosition(wmi_HD["PNPDeviceId"].ToString());
-                        String diskDeviceId = wmi_HD["DeviceId"].ToString();
-                        String diskCaption = wmi_HD["Caption"].ToString();
                         int.TryParse(position, out diskPosition);
                         if (diskPosition <= lastDrive)
                         {
@@ -750,8 +742,7 @@ namespace DraraRix
             }
             catch (ManagementException err)
             {
-                string toDisplay = "An error occurred while querying for WMI data: " + err.Message;
-                WriteLog(toDisplay);
+                WriteLog("An error occurred while querying for WMI data: " + err.Message);
                 // A failed rescan leaves the bays as the last scan found them.
                 lastPresence.CopyTo(listDisk, 0);
             }
@@ -894,8 +885,7 @@ namespace DraraRix
         {
             Microsoft.Win32.RegistryKey allDeviceKey = null;
 
-            string usbId = _pnpDeviceId;
-            string xpathKey = LedController.IDE_ENUM_KEY + usbId;
+            string xpathKey = LedController.IDE_ENUM_KEY + _pnpDeviceId;
             String position = null;
             try
             {

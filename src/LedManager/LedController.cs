@@ -343,13 +343,10 @@ namespace LedManager
         public int SetLedMode(short ledControl, short ledMode)
         {
 
-            short adress = ledControl;
-            short data = ledMode;
             int enable = 0;
             int done = 0;
             int setAdrress = 0;
             int setData = 0;
-            int timeout = 0;
             int disable = 0;
 
             // The sequence is: enable the GPIO pins, drive the latch low, write address and data,
@@ -359,35 +356,24 @@ namespace LedManager
             while (enable != 1)
             {
                 enable = EnableGpioPin_CSharp();
-                timeout++;
             }
-
-            int i1 = 0;
 
             while (done != 1)
             {
-                int i2 = 0;
                 while (setAdrress != 1)
                 {
                     setAdrress = FunctionHL_LACHGpio(0x00);
-                    i2++;
                 }
-                int i3 = 0;
                 while (setData != 1)
                 {
-                    setData = FunctionWriteGpio(adress, data);
-                    i3++;
+                    setData = FunctionWriteGpio(ledControl, ledMode);
                 }
                 done = FunctionHL_LACHGpio(0x01);
-                i1++;
             }
-
-            int i4 = 0;
 
             while (disable != 1)
             {
                 disable = DisableGpioPin_CSharp();
-                i4++;
             }
 
             return 1;
@@ -1157,8 +1143,7 @@ namespace LedManager
                         DiskInfo info = new DiskInfo();
                         int sataPosition = 0;
                         string pnpDeviceID = drive["PNPDeviceId"].ToString();
-                        string sataPos = GetSataPosition(drive["PNPDeviceId"].ToString());
-                        string deviceId = drive["DeviceId"].ToString();
+                        string sataPos = GetSataPosition(pnpDeviceID);
                         string diskName = drive["Caption"].ToString();
                         // Integer division runs before the double conversion, so the size is
                         // truncated to whole GiB. For example, 500,107,862,016 bytes gives 465,
@@ -1236,7 +1221,7 @@ namespace LedManager
                     if (interfaceType == "IDE") // Only Hard Drives
                     {
                         string pnpDeviceID = drive["PNPDeviceId"].ToString();
-                        string sataPos = GetSataPosition(drive["PNPDeviceId"].ToString());
+                        string sataPos = GetSataPosition(pnpDeviceID);
                         string deviceId = drive["DeviceId"].ToString();
 
                         int sataPosition = 0;
@@ -1264,7 +1249,6 @@ namespace LedManager
             if (newList.Count >= 1)
             {
                 this.smartList = newList;
-                newList =null;
             }
             WriteLog("------ diskInfo updated ");
         }
@@ -1290,7 +1274,7 @@ namespace LedManager
                 Process right = new Process();
                 right.StartInfo = start;
                 right.Start();
-                string toReturn = right.StandardOutput.ReadToEnd();
+                right.StandardOutput.ReadToEnd();
                 right.Close();
             }
             catch { }
@@ -1533,9 +1517,7 @@ namespace LedManager
         public string GetSataPosition(string _pnpDeviceId)
         {
             RegistryKey keyDetails = null;
-            string pnpDeviceId = _pnpDeviceId;
-
-            string key = LedController.IDE_ENUM_KEY + pnpDeviceId;
+            string key = LedController.IDE_ENUM_KEY + _pnpDeviceId;
             string value = null;
             try
             {
@@ -1573,20 +1555,16 @@ namespace LedManager
         {
             int mode = 0;
             int speed = 0;
-            int nb = 0;
             // Switches to FAN_MODE_MANUAL_DUTY_CYCLE and writes the duty value, repeating
             // until SetFanMode returns 1. speed is never reset, so once the duty write has
             // returned 1 it is not repeated on later mode retries.
             while (mode != 1)
             {
                 mode = SetFanMode(FAN_MODE_MANUAL_DUTY_CYCLE);
-                int nbrinc = 0;
                 while (speed != 1)
                 {
                     speed = SetManualSpeedDUTY(dutyCycleValue);
-                    nbrinc++;
                 }
-                nb++;
             }
         }
 

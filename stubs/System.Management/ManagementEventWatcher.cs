@@ -42,10 +42,6 @@ namespace System.Management
 
         public event EventArrivedEventHandler EventArrived;
 
-        public ManagementEventWatcher() : this(new WqlEventQuery("__InstanceOperationEvent", TimeSpan.FromSeconds(5), null))
-        {
-        }
-
         public ManagementEventWatcher(EventQuery query)
         {
             interval = ((WqlEventQuery)query).WithinInterval;

@@ -20,9 +20,7 @@ namespace ZallaTec.Dashboard.Health
 
             IRemoteService client = RemoteServiceChannel.Create(channelFactory);
 
-            List<DiskInfo> diskInfo = new List<DiskInfo>();
-
-            // The empty list built above is replaced by whatever the service returns.
+            List<DiskInfo> diskInfo;
             try
             {
                 diskInfo = client.GetDisksInfo();

@@ -634,13 +634,11 @@ namespace ZallaTec.Dashboard.WPFViewModel
         {
             // Fresh collections are built and assigned only at the end, so bound views switch to a
             // complete list instead of watching it fill.
-            ObservableCollection<DiskInfo>OBserDiskInfos = new ObservableCollection<DiskInfo>();
             List<DiskInfo> tempData = service.GetDisksInfo();
             tempData.Sort((d1, d2) => d1.DiskPosition.CompareTo(d2.DiskPosition));
-            OBserDiskInfos = new ObservableCollection<DiskInfo>(tempData);
+            ObservableCollection<DiskInfo> OBserDiskInfos = new ObservableCollection<DiskInfo>(tempData);
 
-            ObservableCollection<DiskSmartInfo> OBserDiskSmartInfos = new ObservableCollection<DiskSmartInfo>();
-            OBserDiskSmartInfos = new ObservableCollection<DiskSmartInfo>(service.GetDisksSmartInfo());
+            ObservableCollection<DiskSmartInfo> OBserDiskSmartInfos = new ObservableCollection<DiskSmartInfo>(service.GetDisksSmartInfo());
 
             bool smartStatus = false;
             string details;
@@ -714,7 +712,7 @@ namespace ZallaTec.Dashboard.WPFViewModel
                 }
                 catch (Exception ex)
                 {
-                    EventLog.WriteEntry(_source, ex.Message + " " + ex.StackTrace, EventLogEntryType.Error, 0, (short)0);
+                    EventLog.WriteEntry(_source, ex.Message + " " + ex.StackTrace, EventLogEntryType.Error, 0, 0);
                 }
             }
 

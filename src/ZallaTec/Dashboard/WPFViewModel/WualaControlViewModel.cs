@@ -258,8 +258,7 @@ namespace ZallaTec.Dashboard.WPFViewModel
             }
             rk.Close();
 
-            RegistryKey java = Registry.LocalMachine;
-            RegistryKey java1 = java.OpenSubKey(@"SOFTWARE\Wow6432Node\JavaSoft\Java Runtime Environment");
+            RegistryKey java1 = Registry.LocalMachine.OpenSubKey(@"SOFTWARE\Wow6432Node\JavaSoft\Java Runtime Environment");
             string JavaVersion = "";
 
             if (java1 != null)
@@ -360,8 +359,7 @@ namespace ZallaTec.Dashboard.WPFViewModel
                 _wualaPath = (string)browserKeys.GetValue(ZallaTec.Dashboard.Resources.String.WUALAREGVALUE, null);
                 if (_wualaPath != null)
                 {
-                    RegistryKey java = Registry.LocalMachine;
-                    RegistryKey java1 = java.OpenSubKey(@"SOFTWARE\Wow6432Node\JavaSoft\Java Runtime Environment");
+                    RegistryKey java1 = Registry.LocalMachine.OpenSubKey(@"SOFTWARE\Wow6432Node\JavaSoft\Java Runtime Environment");
                     string JavaVersion = "";
 
                     if (java1 != null)
@@ -838,7 +836,7 @@ namespace ZallaTec.Dashboard.WPFViewModel
                     // already-exited process ends up in the catch.
                     wcvm._highScopeProcess.Kill();
                 }
-                catch (Exception e)
+                catch (Exception)
                 {
                     Console.Error.WriteLine("Process was already exited");
                 }
