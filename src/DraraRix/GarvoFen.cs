@@ -463,13 +463,13 @@ namespace DraraRix
                     WriteLog("set start up intensity failed");
                 }
             }
-            int result2;
+            int fanMode;
 
             try
             {
-                result2 = iRService.GetFanMode();
+                fanMode = iRService.GetFanMode();
                 // The duty-cycle mode is stored as "optimal", anything else as "maximum".
-                if (result2 == LedController.FAN_MODE_DUTY_CYCLE)
+                if (fanMode == LedController.FAN_MODE_DUTY_CYCLE)
                 {
                     managerLed.SetRegValue(LedController.FAN_SPEED_MODE_KEY, LedController.DEFAULT_FAN_SPEED_MODE);
                 }
@@ -477,7 +477,7 @@ namespace DraraRix
                 {
                     managerLed.SetRegValue(LedController.FAN_SPEED_MODE_KEY, LedController.DEFAULT_FAN_SPEED_MODE_MAX);
                 }
-                WriteLog("set fanmode at " + result2);
+                WriteLog("set fanmode at " + fanMode);
             }
             catch
             { }
@@ -883,14 +883,14 @@ namespace DraraRix
         /// </summary>
         public string GetSataPosition(string _pnpDeviceId)
         {
-            Microsoft.Win32.RegistryKey allDeviceKey = null;
+            Microsoft.Win32.RegistryKey deviceKey = null;
 
-            string xpathKey = LedController.IDE_ENUM_KEY + _pnpDeviceId;
+            string deviceKeyPath = LedController.IDE_ENUM_KEY + _pnpDeviceId;
             String position = null;
             try
             {
-                allDeviceKey = Microsoft.Win32.Registry.LocalMachine.OpenSubKey(xpathKey);
-                position = allDeviceKey.GetValue("LocationInformation").ToString();
+                deviceKey = Microsoft.Win32.Registry.LocalMachine.OpenSubKey(deviceKeyPath);
+                position = deviceKey.GetValue("LocationInformation").ToString();
                 int positionInt;
                 if (position.Contains("Channel"))
                 {
@@ -910,9 +910,9 @@ namespace DraraRix
             }
             finally
             {
-                if (allDeviceKey != null)
+                if (deviceKey != null)
                 {
-                    allDeviceKey.Close();
+                    deviceKey.Close();
                 }
             }
         }

@@ -50,7 +50,7 @@ namespace LedManager
         [DllImport("MyGuard.dll", EntryPoint = "FunctionHL_LACHGpio")]
         private static extern int FunctionHL_LACHGpio(Int16 data);
         [DllImport("MyGuard.dll", EntryPoint = "GetLPCTemperatureValue")]
-        private static extern int GetLPCTemperatureValue(int group, ref byte mode);
+        private static extern int GetLPCTemperatureValue(int group, ref byte temperature);
         [DllImport("MyGuard.dll", EntryPoint = "GetLPCFanModeValue")]
         private static extern int GetLPCFanModeValue(int group, ref byte mode);
         [DllImport("MyGuard.dll", EntryPoint = "GetLPCMaxFanSpeed_CSharp")]
@@ -390,7 +390,7 @@ namespace LedManager
         public int updateWHSLed(int hddpos, string hddStatus)
         {
             int result = 0;
-            Int16 level = -1;
+            Int16 address = -1;
             Int16 mode = -1;
             //disk set to "" when pulled
             if (hddStatus == "")
@@ -400,19 +400,19 @@ namespace LedManager
                 switch (hddpos)
                 {
                     case 1:
-                        level = HDD_MODE_1;
+                        address = HDD_MODE_1;
                         break;
                     case 2:
-                        level = HDD_MODE_2;
+                        address = HDD_MODE_2;
                         break;
                     case 3:
-                        level = HDD_MODE_3;
+                        address = HDD_MODE_3;
                         break;
                     case 4:
-                        level = HDD_MODE_4;
+                        address = HDD_MODE_4;
                         break;
                     case 5:
-                        level = HDD_MODE_5;
+                        address = HDD_MODE_5;
                         break;
                     default:
                         break;
@@ -424,19 +424,19 @@ namespace LedManager
                 switch (hddpos)
                 {
                     case 1:
-                        level = HDD_MODE_1;
+                        address = HDD_MODE_1;
                         break;
                     case 2:
-                        level = HDD_MODE_2;
+                        address = HDD_MODE_2;
                         break;
                     case 3:
-                        level = HDD_MODE_3;
+                        address = HDD_MODE_3;
                         break;
                     case 4:
-                        level = HDD_MODE_4;
+                        address = HDD_MODE_4;
                         break;
                     case 5:
-                        level = HDD_MODE_5;
+                        address = HDD_MODE_5;
                         break;
                     default:
                         break;
@@ -448,19 +448,19 @@ namespace LedManager
                 switch (hddpos)
                 {
                     case 1:
-                        level = HDD_MODE_1;
+                        address = HDD_MODE_1;
                         break;
                     case 2:
-                        level = HDD_MODE_2;
+                        address = HDD_MODE_2;
                         break;
                     case 3:
-                        level = HDD_MODE_3;
+                        address = HDD_MODE_3;
                         break;
                     case 4:
-                        level = HDD_MODE_4;
+                        address = HDD_MODE_4;
                         break;
                     case 5:
-                        level = HDD_MODE_5;
+                        address = HDD_MODE_5;
                         break;
                     default:
                         break;
@@ -472,27 +472,27 @@ namespace LedManager
                 switch (hddpos)
                 {
                     case 1:
-                        level = HDD_MODE_1;
+                        address = HDD_MODE_1;
                         break;
                     case 2:
-                        level = HDD_MODE_2;
+                        address = HDD_MODE_2;
                         break;
                     case 3:
-                        level = HDD_MODE_3;
+                        address = HDD_MODE_3;
                         break;
                     case 4:
-                        level = HDD_MODE_4;
+                        address = HDD_MODE_4;
                         break;
                     case 5:
-                        level = HDD_MODE_5;
+                        address = HDD_MODE_5;
                         break;
                     default:
                         break;
                 }
             }
-            if (level != -1 && mode != -1)
+            if (address != -1 && mode != -1)
             {
-                result = SetLedMode(level, mode);
+                result = SetLedMode(address, mode);
                 return result;
             }
             return -1;
@@ -567,7 +567,7 @@ namespace LedManager
         public int updateWSSLed(int hhdpos, int hddStatus)
         {
             int result = 0;
-            Int16 level = -1;
+            Int16 address = -1;
             Int16 mode = -1;
             if (hddStatus == HDD_NOT_PRESENT)
             {
@@ -575,19 +575,19 @@ namespace LedManager
                 switch (hhdpos)
                 {
                     case 1:
-                        level = HDD_MODE_1;
+                        address = HDD_MODE_1;
                         break;
                     case 2:
-                        level = HDD_MODE_2;
+                        address = HDD_MODE_2;
                         break;
                     case 3:
-                        level = HDD_MODE_3;
+                        address = HDD_MODE_3;
                         break;
                     case 4:
-                        level = HDD_MODE_4;
+                        address = HDD_MODE_4;
                         break;
                     case 5:
-                        level = HDD_MODE_5;
+                        address = HDD_MODE_5;
                         break;
                     default:
                         break;
@@ -599,19 +599,19 @@ namespace LedManager
                 switch (hhdpos)
                 {
                     case 1:
-                        level = HDD_MODE_1;
+                        address = HDD_MODE_1;
                         break;
                     case 2:
-                        level = HDD_MODE_2;
+                        address = HDD_MODE_2;
                         break;
                     case 3:
-                        level = HDD_MODE_3;
+                        address = HDD_MODE_3;
                         break;
                     case 4:
-                        level = HDD_MODE_4;
+                        address = HDD_MODE_4;
                         break;
                     case 5:
-                        level = HDD_MODE_5;
+                        address = HDD_MODE_5;
                         break;
                     default:
                         break;
@@ -623,19 +623,19 @@ namespace LedManager
                 switch (hhdpos)
                 {
                     case 1:
-                        level = HDD_MODE_1;
+                        address = HDD_MODE_1;
                         break;
                     case 2:
-                        level = HDD_MODE_2;
+                        address = HDD_MODE_2;
                         break;
                     case 3:
-                        level = HDD_MODE_3;
+                        address = HDD_MODE_3;
                         break;
                     case 4:
-                        level = HDD_MODE_4;
+                        address = HDD_MODE_4;
                         break;
                     case 5:
-                        level = HDD_MODE_5;
+                        address = HDD_MODE_5;
                         break;
                     default:
                         break;
@@ -647,27 +647,27 @@ namespace LedManager
                 switch (hhdpos)
                 {
                     case 1:
-                        level = HDD_MODE_1;
+                        address = HDD_MODE_1;
                         break;
                     case 2:
-                        level = HDD_MODE_2;
+                        address = HDD_MODE_2;
                         break;
                     case 3:
-                        level = HDD_MODE_3;
+                        address = HDD_MODE_3;
                         break;
                     case 4:
-                        level = HDD_MODE_4;
+                        address = HDD_MODE_4;
                         break;
                     case 5:
-                        level = HDD_MODE_5;
+                        address = HDD_MODE_5;
                         break;
                     default:
                         break;
                 }
             }
-            if (level != -1 && mode != -1)
+            if (address != -1 && mode != -1)
             {
-                result = SetLedMode(level, mode);
+                result = SetLedMode(address, mode);
                 return result;
             }
             return -1;
@@ -683,23 +683,23 @@ namespace LedManager
             int group1 = 1;
             int group2 = 2;
             int group3 = 3;
-            byte mode = 0;
+            byte temperature = 0;
             string value = null;
             int result = 0;
 
             try
             {
-                result = GetLPCTemperatureValue(group1, ref mode);
-                if (result != 0) value = value + " " + mode.ToString();
+                result = GetLPCTemperatureValue(group1, ref temperature);
+                if (result != 0) value = value + " " + temperature.ToString();
                 else return "none";
-                result = GetLPCTemperatureValue(group2, ref mode);
-                if (result != 0) value = value + " " + mode.ToString();
+                result = GetLPCTemperatureValue(group2, ref temperature);
+                if (result != 0) value = value + " " + temperature.ToString();
                 else return "none";
 
-                result = GetLPCTemperatureValue(group3, ref mode);
+                result = GetLPCTemperatureValue(group3, ref temperature);
                 if (result != 0)
                 {
-                    value = value + " " + mode.ToString();
+                    value = value + " " + temperature.ToString();
                     return value;
                 }
                 return "none";
@@ -1271,11 +1271,11 @@ namespace LedManager
                 start.RedirectStandardOutput = true;
                 start.UseShellExecute = false;
                 start.CreateNoWindow = true;
-                Process right = new Process();
-                right.StartInfo = start;
-                right.Start();
-                right.StandardOutput.ReadToEnd();
-                right.Close();
+                Process taskkill = new Process();
+                taskkill.StartInfo = start;
+                taskkill.Start();
+                taskkill.StandardOutput.ReadToEnd();
+                taskkill.Close();
             }
             catch { }
 
@@ -1288,19 +1288,19 @@ namespace LedManager
                 prs.StartInfo.UseShellExecute = false;
                 prs.StartInfo.RedirectStandardOutput = true;
                 prs.Start();
-                string temp = prs.StandardOutput.ReadLine();
+                string line = prs.StandardOutput.ReadLine();
                 // Expected output is a line containing "threshold", then "id threshold" lines up
                 // to a line containing "values", then "id current worst" lines. The second loop
                 // stops after attribute 199 or at the end of output. Only the ids named in the
                 // SMART constants are stored; other lines are skipped.
                 while (!prs.StandardOutput.EndOfStream)
                 {
-                    if (temp.Contains("threshold"))
+                    if (line.Contains("threshold"))
                     {
-                        temp = prs.StandardOutput.ReadLine();
-                        while (!temp.Contains("values"))
+                        line = prs.StandardOutput.ReadLine();
+                        while (!line.Contains("values"))
                         {
-                            string[] spltArray = temp.Split(null);
+                            string[] spltArray = line.Split(null);
                             spltArray = RemoveBlank(spltArray);
                             if (spltArray[0] == RAW_READ_ERROR_RATE.ToString())
                             {
@@ -1345,11 +1345,11 @@ namespace LedManager
                                 info.ultraAtaCrcErrorRate_threshold = val;
 
                             }
-                            temp = prs.StandardOutput.ReadLine();
+                            line = prs.StandardOutput.ReadLine();
                         }
-                        while (temp != null)
+                        while (line != null)
                         {
-                            string[] spltArray = temp.Split(null);
+                            string[] spltArray = line.Split(null);
                             spltArray = RemoveBlank(spltArray);
                             if (spltArray[0] == RAW_READ_ERROR_RATE.ToString())
                             {
@@ -1417,11 +1417,11 @@ namespace LedManager
                                 break;
                             }
 
-                            temp = prs.StandardOutput.ReadLine();
+                            line = prs.StandardOutput.ReadLine();
                         }
 
                     }
-                    temp = prs.StandardOutput.ReadLine();
+                    line = prs.StandardOutput.ReadLine();
                 }
                 WriteLog("end of CreateDiskSmartInfo");
             }

@@ -185,12 +185,12 @@ int FunctionHL_LACHGpio(short data)
 
 /* LPC: temperatures, fan readings and fan settings per group. */
 
-int GetLPCTemperatureValue(int group, unsigned char *mode)
+int GetLPCTemperatureValue(int group, unsigned char *temperature)
 {
     int value;
     if (!read_value("temperature", group, &value) || value == 0)
         return 0;
-    *mode = (unsigned char)value;
+    *temperature = (unsigned char)value;
     return 1;
 }
 

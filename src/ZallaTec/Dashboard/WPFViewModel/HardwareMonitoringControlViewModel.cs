@@ -331,8 +331,8 @@ namespace ZallaTec.Dashboard.WPFViewModel
                     default: mode = LedManager.LedController.AFTER_POWER_FAIL_LAST; hcvm.service.SetUSBPowerResume(LedManager.LedController.ResumeMode.LAST_STATE); break;
                 }
 
-                LedManager.LedController l = new LedManager.LedController();
-                l.SetRegValue(LedManager.LedController.AFTER_POWER_FAIL_KEY, mode);
+                LedManager.LedController ledController = new LedManager.LedController();
+                ledController.SetRegValue(LedManager.LedController.AFTER_POWER_FAIL_KEY, mode);
                 // Stored as the string "1" or "0", not as a number.
                 string power = "0";
                 if (hcvm.UsbPower)
@@ -340,7 +340,7 @@ namespace ZallaTec.Dashboard.WPFViewModel
                     power = "1";
                 }
                 hcvm.service.SetUSBPower(hcvm.UsbPower);
-                l.SetRegValue(LedManager.LedController.POWER_USB_KEY, power);
+                ledController.SetRegValue(LedManager.LedController.POWER_USB_KEY, power);
 
                 // Refreshed before the LED loop so that SmartStatus reflects the current SMART
                 // results.
@@ -636,14 +636,14 @@ namespace ZallaTec.Dashboard.WPFViewModel
             // complete list instead of watching it fill.
             List<DiskInfo> tempData = service.GetDisksInfo();
             tempData.Sort((d1, d2) => d1.DiskPosition.CompareTo(d2.DiskPosition));
-            ObservableCollection<DiskInfo> OBserDiskInfos = new ObservableCollection<DiskInfo>(tempData);
+            ObservableCollection<DiskInfo> diskInfos = new ObservableCollection<DiskInfo>(tempData);
 
-            ObservableCollection<DiskSmartInfo> OBserDiskSmartInfos = new ObservableCollection<DiskSmartInfo>(service.GetDisksSmartInfo());
+            ObservableCollection<DiskSmartInfo> diskSmartInfos = new ObservableCollection<DiskSmartInfo>(service.GetDisksSmartInfo());
 
             bool smartStatus = false;
             string details;
 
-            foreach (DiskSmartInfo diskSmart in OBserDiskSmartInfos)
+            foreach (DiskSmartInfo diskSmart in diskSmartInfos)
             {
                 details = null;
                 // Here smartStatus true means at least one attribute failed, which is the opposite
@@ -694,7 +694,7 @@ namespace ZallaTec.Dashboard.WPFViewModel
                 {
 
                     // Get the actual DiskInfo object.
-                    DiskInfo diskChanged = OBserDiskInfos.Single(s => s.DiskPosition == diskSmart.DiskPosition);
+                    DiskInfo diskChanged = diskInfos.Single(s => s.DiskPosition == diskSmart.DiskPosition);
 
                     // Set the disk's smart status.
                     if (!smartStatus)
@@ -717,8 +717,8 @@ namespace ZallaTec.Dashboard.WPFViewModel
             }
 
             // The setters raise PropertyChanged, so the ListView rebinds to the new collection.
-            DiskInfos = OBserDiskInfos;
-            DiskSmartInfos = OBserDiskSmartInfos;
+            DiskInfos = diskInfos;
+            DiskSmartInfos = diskSmartInfos;
         }
 
         #region INotifyPropertyChanged Members

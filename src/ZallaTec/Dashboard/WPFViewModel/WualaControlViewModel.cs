@@ -258,12 +258,12 @@ namespace ZallaTec.Dashboard.WPFViewModel
             }
             rk.Close();
 
-            RegistryKey java1 = Registry.LocalMachine.OpenSubKey(@"SOFTWARE\Wow6432Node\JavaSoft\Java Runtime Environment");
+            RegistryKey javaKey = Registry.LocalMachine.OpenSubKey(@"SOFTWARE\Wow6432Node\JavaSoft\Java Runtime Environment");
             string JavaVersion = "";
 
-            if (java1 != null)
+            if (javaKey != null)
             {
-                JavaVersion = java1.GetValue("CurrentVersion").ToString();
+                JavaVersion = javaKey.GetValue("CurrentVersion").ToString();
             }
 
             _wualaLaunchPath = ZallaTec.Dashboard.Resources.String.WUALAPATHDEFAULT;
@@ -353,18 +353,18 @@ namespace ZallaTec.Dashboard.WPFViewModel
             InstallingVisibility = System.Windows.Visibility.Hidden;
             EnableInstallationB = true;
 
-            RegistryKey browserKeys = Registry.CurrentUser.OpenSubKey(ZallaTec.Dashboard.Resources.String.WUALAREGKEY, true);
-            if (browserKeys != null)
+            RegistryKey wualaKey = Registry.CurrentUser.OpenSubKey(ZallaTec.Dashboard.Resources.String.WUALAREGKEY, true);
+            if (wualaKey != null)
             {
-                _wualaPath = (string)browserKeys.GetValue(ZallaTec.Dashboard.Resources.String.WUALAREGVALUE, null);
+                _wualaPath = (string)wualaKey.GetValue(ZallaTec.Dashboard.Resources.String.WUALAREGVALUE, null);
                 if (_wualaPath != null)
                 {
-                    RegistryKey java1 = Registry.LocalMachine.OpenSubKey(@"SOFTWARE\Wow6432Node\JavaSoft\Java Runtime Environment");
+                    RegistryKey javaKey = Registry.LocalMachine.OpenSubKey(@"SOFTWARE\Wow6432Node\JavaSoft\Java Runtime Environment");
                     string JavaVersion = "";
 
-                    if (java1 != null)
+                    if (javaKey != null)
                     {
-                        JavaVersion = java1.GetValue("CurrentVersion").ToString();
+                        JavaVersion = javaKey.GetValue("CurrentVersion").ToString();
                     }
 
                     if (File.Exists(ZallaTec.Dashboard.Resources.String.WUALACONFDEFAULT) && File.Exists(ZallaTec.Dashboard.Resources.String.WUALAPATHDEFAULT) && !JavaVersion.Equals(""))
@@ -702,8 +702,8 @@ namespace ZallaTec.Dashboard.WPFViewModel
 
             if (rk != null)
             {
-                RegistryKey rk1 = rk.CreateSubKey("Parameters");
-                rk1.SetValue("Application", _wualaLaunchPath);
+                RegistryKey parametersKey = rk.CreateSubKey("Parameters");
+                parametersKey.SetValue("Application", _wualaLaunchPath);
 
                 // This uses the resource instance code, not _instancecode read from an existing
                 // service.
@@ -719,7 +719,7 @@ namespace ZallaTec.Dashboard.WPFViewModel
                     if (wualaparameter != null)
                         parameters = wualaparameter;
                 }
-                rk1.SetValue("AppParameters", parameters);
+                parametersKey.SetValue("AppParameters", parameters);
             }
         }
 
@@ -884,16 +884,16 @@ namespace ZallaTec.Dashboard.WPFViewModel
             public void Execute(object parameter)
             {
                 WualaControlViewModel wcvm = (WualaControlViewModel)parameter;
-                Process setRestart = new Process();
-                setRestart.StartInfo.FileName = wcvm._wualaLaunchPath;
-                setRestart.StartInfo.Arguments = "-instancecode "+wcvm._instancecode+" logout";
-                setRestart.StartInfo.RedirectStandardOutput = true;
-                setRestart.StartInfo.UseShellExecute = false;
-                setRestart.StartInfo.CreateNoWindow = true;
-                setRestart.Start();
+                Process logout = new Process();
+                logout.StartInfo.FileName = wcvm._wualaLaunchPath;
+                logout.StartInfo.Arguments = "-instancecode "+wcvm._instancecode+" logout";
+                logout.StartInfo.RedirectStandardOutput = true;
+                logout.StartInfo.UseShellExecute = false;
+                logout.StartInfo.CreateNoWindow = true;
+                logout.Start();
                 // Reading to the end waits until the client closes its output, so logout has
                 // finished before the state is cleared.
-                setRestart.StandardOutput.ReadToEnd();
+                logout.StandardOutput.ReadToEnd();
 
                 wcvm.UserLogged = null;
                 wcvm.IsLogged = false;
