@@ -9,7 +9,7 @@ using Xunit;
 namespace GarvoFen.Tests
 {
     /// <summary>
-    /// The service's jobs on the stand-in appliance, against the running service.
+    /// What the service does on the stand-in appliance, against the running service.
     /// The timer and watcher handlers are called directly instead of waiting for their periods.
     /// </summary>
     [Collection("Appliance")]

@@ -4,7 +4,7 @@ using Xunit;
 
 namespace GarvoFen.Tests
 {
-    /// <summary>Rules of LedController that the jobs rest on, against the board stand-in.</summary>
+    /// <summary>Rules of LedController that the service and the panels rest on, against the board stand-in.</summary>
     [Collection("Appliance")]
     public class LedControllerRulesTests
     {
