@@ -759,7 +759,7 @@ namespace DraraRix
             smartBlink = readSmartBlinkValue();
             // When no bay holds a disk, the disks are taken to sit behind a hardware RAID.
             // raidFlag then stops all temperature processing, and no bay LEDs are drawn.
-            if ((listDisk[firstDrive] == 0) && (listDisk[firstDrive + 1] == 0) && (listDisk[firstDrive + 1] == 0) && (listDisk[firstDrive + 2] == 0) && (listDisk[firstDrive + 3] == 0) && (listDisk[lastDrive] == 0))
+            if ((listDisk[firstDrive] == 0) && (listDisk[firstDrive + 1] == 0) && (listDisk[firstDrive + 2] == 0) && (listDisk[firstDrive + 3] == 0) && (listDisk[lastDrive] == 0))
             {                            // detect hardare RAID
                 WriteLog("HARDWARE RAID DETECTED => NO LED MANAGEMENT");
                 timer.Enabled = true;
