@@ -709,7 +709,7 @@ namespace ZallaTec.Dashboard.WPFViewModel
                 // service.
                 string parameters = "-instancecode " + ZallaTec.Dashboard.Resources.String.WUALAINSTANCECODE;
 
-                RegistryKey wualaparameterkey = Registry.LocalMachine.OpenSubKey(@"SOFTWARE\Garvofen");
+                RegistryKey wualaparameterkey = Registry.LocalMachine.OpenSubKey(ZallaTec.Dashboard.Resources.String.LACIEREGKEY);
 
                 if (wualaparameterkey != null)
                 {
